@@ -6,7 +6,6 @@ using System.Text.Json;
 
 namespace Welrorix.Components.Pages;
 
-[Microsoft.AspNetCore.Components.Route("/entrenamientos")]
 public partial class Entrenamientos : Microsoft.AspNetCore.Components.ComponentBase, IAsyncDisposable
 {
     private bool showModelSeriesMenu;

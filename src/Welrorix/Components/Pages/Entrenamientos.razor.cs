@@ -465,7 +465,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
     private string sessionActionMode = string.Empty;
     private DateTime sessionActionDateTime = DateTime.Now;
 
-    private static readonly (string Key, string Label)[] GraphCategories =
+    private static readonly (string Category, string Name)[] GraphCategories =
     [
         ("trabajo", "Trabajo"),
         ("grupo", "Grupos"),

@@ -225,7 +225,7 @@ public class Register : ComponentBase
             }
             else
             {
-                error = response.Error;
+                error = response.ErrorMessage;
             }
         }
         catch (Exception ex)

@@ -6,7 +6,6 @@ using Microsoft.JSInterop;
 
 namespace Welrorix.Components.Pages;
 
-[Route("/entrenamientos")]
 public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 {
     private sealed partial record PreviewRow
