@@ -2,7 +2,7 @@ using Welrorix.Components;
 
 namespace Welrorix.Tests;
 
-public class RoutesTests() : AppTestContext(() => new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") })
+public class RoutesTests : AppTestContext
 {
     [Fact]
     public void The_root_shows_the_layout_the_sidebar_and_the_visitors_landing()
