@@ -29,5 +29,6 @@ AuthRoutes.Map(root, api);
 CatalogRoutes.Map(api);
 TeamRoutes.Map(api);
 SessionRoutes.Map(api);
+ReportRoutes.Map(root, api);
 
 app.Run();
