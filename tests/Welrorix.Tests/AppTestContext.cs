@@ -1,3 +1,5 @@
+extern alias backend;
+
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -5,8 +7,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Maui.Storage;
-using Welrorix.Backend;
 using Welrorix.Services;
+using BackendStore = backend::Welrorix.Backend.BackendStore;
 
 namespace Welrorix.Tests;
 
