@@ -33,6 +33,8 @@ public abstract class AppTestContext : BunitContext
             }
         });
 
+        // El backend en el proceso tarda en arrancar la primera vez; las esperas de bunit lo toleran.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         // bunit deja sus propios servicios de autorización de relleno: la app registra los reales.

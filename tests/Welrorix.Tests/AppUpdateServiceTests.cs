@@ -4,6 +4,7 @@ using Welrorix.Services;
 
 namespace Welrorix.Tests;
 
+/// <summary>Casos sin actualización; el plazo y la obligación se prueban con el layout (LayoutTests).</summary>
 public class AppUpdateServiceTests
 {
     private sealed class VersionHandler(Func<HttpResponseMessage> answer) : HttpMessageHandler
@@ -28,26 +29,6 @@ public class AppUpdateServiceTests
         { BaseAddress = new Uri("http://backend/") });
         await service.CheckAsync();
         return service;
-    }
-
-    [Fact]
-    public async Task A_newer_version_leaves_three_days_less_the_days_since_published()
-    {
-        var service = await CheckAsync("1.0.1", 1.5);
-
-        Assert.True(service.IsUpdateAvailable);
-        Assert.Equal(2, service.GraceDaysRemaining);
-        Assert.False(service.IsUpdateRequired);
-        Assert.Equal("1.0.1", service.VersionInfo?.LatestVersion);
-    }
-
-    [Fact]
-    public async Task Once_the_grace_is_over_the_update_is_required()
-    {
-        var service = await CheckAsync("2.0", 5);
-
-        Assert.Equal(0, service.GraceDaysRemaining);
-        Assert.True(service.IsUpdateRequired);
     }
 
     [Theory]

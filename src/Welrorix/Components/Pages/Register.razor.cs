@@ -219,6 +219,7 @@ public class Register : ComponentBase
             if (response.Success)
             {
                 message = "Cuenta creada. Revisa tu correo para confirmarla. Te redireccionaremos al inicio de sesión en 15 segundos.";
+                StateHasChanged();
                 await Task.Delay(TimeSpan.FromSeconds(15));
 
                 Navigation.NavigateTo("/login", forceLoad: false, replace: true);
