@@ -1,0 +1,81 @@
+using AngleSharp.Dom;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Welrorix.Components.Pages;
+using Welrorix.Services;
+
+namespace Welrorix.Tests;
+
+/// <summary>Acciones de usuario sobre lo renderizado (pruebas de la issue 6).</summary>
+internal static class Ui
+{
+    // Las máquinas de CI son lentas: el segundo por defecto de bunit no alcanza para varias idas al backend.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Wait() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
+    public static Task Click<T>(this IRenderedComponent<T> cut, string text, int index = 0) where T : IComponent =>
+        cut.FindAll("button").Where(b => b.TextContent.Trim() == text).ElementAt(index).ClickAsync(new MouseEventArgs());
+
+    public static Task Set(this IElement element, object value) => element.ChangeAsync(new ChangeEventArgs { Value = value });
+
+    /// <summary>Vuelve a iniciar sesión con una cuenta ya registrada por SignInAsync.</summary>
+    public static async Task LogInAsync(this IServiceProvider services, string userName) =>
+        Assert.True((await services.GetRequiredService<AuthService>().LoginAsync(new LoginRequest(userName, "Clave123!", false))).Success);
+
+    /// <summary>El nadador guarda su perfil con ese DNI (pide enlace al entrenador que lo invitó).</summary>
+    public static Task SaveProfileAsync(this WelrorixApiClient api, string dni) =>
+        api.SaveMyProfileAsync(new("", "Leo", "Soto", dni, new DateOnly(2011, 5, 5), "", 1, "", "M", "", ""));
+}
+
+public class EquiposTests : AppTestContext
+{
+    [Fact]
+    public async Task A_coach_creates_renames_and_deletes_a_team_and_opens_its_groups()
+    {
+        var ana = await SignInAsync("ana");
+        var nav = Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/equipos");
+        var page = Render<Welrorix.Components.Routes>();
+        page.WaitForElement("h1.adminator-page-title");
+
+        await page.Click("+ Nuevo equipo");
+        await page.Find(".athlete-editor input").Set("Delfines");
+        await page.Click("Guardar");
+        page.WaitForAssertion(() => Assert.Equal("Delfines", page.Find("tbody td").TextContent));
+
+        await page.Click("Editar");
+        await page.Find(".athlete-editor input").Set("Tiburones");
+        await page.Click("Guardar");
+        page.WaitForAssertion(() => Assert.Equal("Tiburones", page.Find("tbody td").TextContent));
+        Assert.Contains("Equipo guardado correctamente.", page.Find(".alert-success").TextContent);
+
+        var team = Assert.Single(await Api.GetTeamsAsync(ana));
+        await page.Click("Ver grupos");
+        page.WaitForAssertion(() => Assert.Equal(team.Id.ToString(), page.Find("main select").GetAttribute("value")));
+        Assert.EndsWith($"/grupos/{team.Id}", nav.Uri);
+
+        nav.NavigateTo("/equipos");
+        page.WaitForElement("tbody td");
+        await page.Click("Borrar");
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("tbody tr")));
+        Assert.Contains("Equipo eliminado correctamente.", page.Find(".alert-success").TextContent);
+    }
+
+    [Fact]
+    public async Task Renaming_a_team_deleted_meanwhile_says_it_could_not_be_saved()
+    {
+        await SignInAsync("ana");
+        var team = (await Api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
+        var page = Render<Equipos>();
+        page.WaitForElement("tbody td");
+        await Api.DeleteTeamAsync(team.Id);
+
+        await page.Click("Editar");
+        await page.Find(".athlete-editor input").Set("Tiburones");
+        await page.Click("Guardar");
+
+        Assert.Equal("No se pudo guardar el equipo.", page.Find(".alert-danger").TextContent);
+        Assert.NotNull(page.Find(".athlete-editor"));
+    }
+}
