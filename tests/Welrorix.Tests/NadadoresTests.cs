@@ -9,7 +9,7 @@ namespace Welrorix.Tests;
 public class NadadoresTests : AppTestContext
 {
     [Fact]
-    public async Task A_coach_creates_edits_filters_retires_and_unlinks_swimmers()
+    public async Task A_coach_creates_edits_and_retires_a_swimmer_of_the_chosen_team()
     {
         await SignInAsync("ana");
         var other = (await Api.SaveTeamAsync(new(0, "Otros", null, true)))!;
@@ -39,7 +39,7 @@ public class NadadoresTests : AppTestContext
     }
 
     [Fact]
-    public async Task The_group_filter_the_performance_link_and_a_linked_swimmer()
+    public async Task A_linked_swimmer_shows_its_icon_in_its_group_until_unlinked_and_opens_its_performance()
     {
         await SignInAsync("ana");
         var team = (await Api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
