@@ -10,10 +10,6 @@ namespace Welrorix.Tests;
 /// <summary>Acciones de usuario sobre lo renderizado (pruebas de la issue 6).</summary>
 internal static class Ui
 {
-    // Las máquinas de CI son lentas: el segundo por defecto de bunit no alcanza para varias idas al backend.
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Wait() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
-
     public static Task Click<T>(this IRenderedComponent<T> cut, string text, int index = 0) where T : IComponent =>
         cut.FindAll("button").Where(b => b.TextContent.Trim() == text).ElementAt(index).ClickAsync(new MouseEventArgs());
 
