@@ -549,7 +549,6 @@ public class Rendimientos : ComponentBase
             }
         }
 
-        courseId = courses.FirstOrDefault(x => (x.Nombre ?? string.Empty).Contains(poolType.ToString(), StringComparison.OrdinalIgnoreCase))?.Id ?? courses.FirstOrDefault()?.Id ?? 0;
         await LoadControls();
     }
 
@@ -608,6 +607,7 @@ public class Rendimientos : ComponentBase
     {
         error = message = null;
         showTimeMismatch = false;
+        courseId = courses.FirstOrDefault(x => (x.Nombre ?? string.Empty).Contains(poolType.ToString(), StringComparison.OrdinalIgnoreCase))?.Id ?? courses.FirstOrDefault()?.Id ?? 0;
         if (athleteGroupId == 0 || styleId == 0 || courseId == 0 || distance <= 0 || totalTime <= 0)
         {
             error = "Complete deportista, distancia, estilo, piscina y tiempo total.";
@@ -629,6 +629,7 @@ public class Rendimientos : ComponentBase
 
             await Api.ReplaceStrokesAsync(control.Id, laps.Select(x => new ApiStrokeRequest(x.Lap, x.Brazadas, control.Id, x.TiempoCentisegundos / 100.0)).ToList());
             message = "Rendimiento guardado correctamente.";
+            await LoadControls();
             laps.Clear();
             totalTime = 0;
         }

@@ -1,0 +1,147 @@
+using AngleSharp.Dom;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Welrorix.Components;
+using Welrorix.Services;
+
+namespace Welrorix.Tests;
+
+/// <summary>Acciones de usuario y datos de partida de las pruebas de la issue 8.</summary>
+internal static class Issue8
+{
+    // Buscar y disparar en el mismo turno del renderizador: el layout puede volver a renderizar entre medias.
+    public static Task Click<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
+        cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new MouseEventArgs()));
+
+    public static Task Set<T>(this IRenderedComponent<T> cut, Func<IElement> find, Func<IElement, object> value) where T : IComponent =>
+        cut.InvokeAsync(() => { var e = find(); return e.ChangeAsync(new ChangeEventArgs { Value = value(e) }); });
+
+    public static Task Set<T>(this IRenderedComponent<T> cut, string label, string value, string within = "main") where T : IComponent =>
+        cut.Set(() => cut.Field(label, within), e => e.TagName == "SELECT" && !int.TryParse(value, out _) ? e.Option(value) : value);
+
+    /// <summary>El campo cuya etiqueta empieza por el texto dado.</summary>
+    public static IElement Field<T>(this IRenderedComponent<T> cut, string label, string within = "main") where T : IComponent =>
+        cut.FindAll($"{within} label").First(l => l.TextContent.Trim().StartsWith(label)).QuerySelector("input, select")!;
+
+    public static string Option(this IElement select, string text) =>
+        select.QuerySelectorAll("option").First(o => o.TextContent == text).GetAttribute("value")!;
+
+    public static Task Lap<T>(this IRenderedComponent<T> cut, int input, string value) where T : IComponent =>
+        cut.Set(() => cut.FindAll(".performance-lap-row input")[input], _ => value);
+
+    public static IRenderedComponent<Routes> Open(this BunitContext context, string url)
+    {
+        context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
+        var page = context.Render<Routes>();
+        page.WaitForElement("h1.adminator-page-title");
+        return page;
+    }
+
+    /// <summary>Equipo del entrenador con un nadador (en "Todos" y en un grupo "Velocidad").</summary>
+    public static async Task<(int Team, int Athlete, int Todos)> TeamAsync(WelrorixApiClient api, string dni = "111")
+    {
+        var team = (await api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
+        var athlete = (await api.SaveAthleteAsync(new(0, 0, team.Id, true, "Ana", "Pérez", "Ruiz", new DateOnly(2012, 3, 1), dni, "F")))!;
+        var group = (await api.SaveGroupAsync(new(0, "Velocidad", team.Id, true, false)))!;
+        await api.SaveAthleteGroupAsync(athlete.Id, group.Id);
+        var todos = (await api.GetAthleteGroupsAsync(team.Id)).First(x => x.DeportistaId == athlete.Id && x.GrupoId != group.Id);
+        return (team.Id, athlete.Id, todos.Id);
+    }
+}
+
+public class RendimientosTests : AppTestContext
+{
+    [Fact]
+    public async Task A_coach_records_a_control_with_its_laps_and_opens_it_in_the_list()
+    {
+        await SignInAsync("coach");
+        var (_, athlete, todos) = await Issue8.TeamAsync(Api);
+        var page = this.Open($"/rendimientos?athleteId={athlete}");
+        page.WaitForAssertion(() => Assert.Contains("Velocidad", page.Field("Grupo").TextContent));
+
+        await page.Click("Nuevo rendimiento");
+        const string form = ".performance-editor-form";
+        Assert.Equal(todos.ToString(), page.Field("Deportista", form).GetAttribute("value"));
+        await page.Set("Distancia", "100", form);
+        await page.Set("Estilo", "Espalda", form);
+        await page.Set("Tipo de piscina", "25", form);
+        await page.Set("Tiempo total", "61.5", form);
+        await page.Set("Tipo de control", "Competencia", form);
+        await page.Click("Generar largos");
+        Assert.Equal(8, page.FindAll(".performance-lap-row input").Count);
+        string[] laps = ["15", "1450", "16", "1550", "16", "1500", "17", "1650"];
+        for (var i = 0; i < laps.Length; i++) await page.Lap(i, laps[i]);
+        await page.Click("Guardar rendimiento");
+
+        page.WaitForAssertion(() => Assert.Contains("Rendimiento guardado correctamente.", page.Find(".alert-success").TextContent));
+        var row = page.Find(".performance-history tbody tr").TextContent;
+        Assert.Contains("Pérez Ana", row);
+        Assert.Contains("Competencia", row);
+        Assert.Contains("100 m", row);
+        Assert.Contains("Espalda", row);
+        Assert.Contains("Piscina 25 m", row);
+        Assert.Contains("61.5 s", row);
+        await page.Click("Ver largos");
+        page.WaitForAssertion(() => Assert.Equal(["1|15|14.5 s", "2|16|15.5 s", "3|16|15 s", "4|17|16.5 s"],
+            page.FindAll(".performance-laps-table tbody tr").Select(r => string.Join("|", r.Children.Select(c => c.TextContent)))));
+    }
+}
+
+public class RendimientosRulesTests : AppTestContext
+{
+    [Theory]
+    [InlineData("", "Complete deportista, distancia, estilo, piscina y tiempo total.")]
+    [InlineData("3000", "Revise los tiempos: la suma de los parciales (40.00) no coincide con el tiempo total (60.50).")]
+    public async Task An_incomplete_control_or_one_whose_partials_differ_shows_its_message_and_saves_nothing(string secondLap, string expected)
+    {
+        await SignInAsync("coach");
+        var (team, athlete, _) = await Issue8.TeamAsync(Api);
+        var page = this.Open($"/rendimientos?athleteId={athlete}");
+        await page.Click("Nuevo rendimiento");
+        const string form = ".performance-editor-form";
+        page.WaitForAssertion(() => Assert.NotEmpty(page.Field("Estilo", form).Children.Skip(1)));
+        await page.Set("Estilo", "Libre", form);
+        if (secondLap.Length > 0)
+        {
+            await page.Set("Tiempo total", "60.5", form);
+            await page.Set("Distancia", "100", form);
+            await page.Click("Generar largos");
+            await page.Lap(1, "1000");
+            await page.Lap(3, secondLap);
+        }
+
+        await page.Click("Guardar rendimiento");
+
+        page.WaitForAssertion(() => Assert.Contains(expected, page.Find("main").TextContent));
+        Assert.Empty(page.FindAll(".alert-success"));
+        Assert.Empty(await Api.GetControlsByTeamAsync(team, null, null, null, null, null));
+    }
+
+    [Theory]
+    [InlineData("Grupo", "Velocidad", "Beto")]
+    [InlineData("Nadador", "Pérez Ana", "Ana")]
+    [InlineData("Distancia", "50 m", "Beto")]
+    [InlineData("Estilo", "Libre", "Ana")]
+    [InlineData("Desde", "2025-03-02", "Beto")]
+    [InlineData("Hasta", "2025-03-01", "Ana")]
+    public async Task The_list_keeps_only_the_controls_that_match_each_filter(string filter, string value, string shown)
+    {
+        var coach = await SignInAsync("coach");
+        var (team, _, ana) = await Issue8.TeamAsync(Api);
+        var beto = (await Api.SaveAthleteAsync(new(0, 0, team, true, "Beto", "Soto", "", new DateOnly(2011, 5, 5), "222", "M")))!;
+        var velocidad = (await Api.GetGroupsAsync(team)).Single(g => g.Nombre == "Velocidad");
+        var betoFast = (await Api.SaveAthleteGroupAsync(beto.Id, velocidad.Id))!;
+        var styles = await Api.GetStylesAsync(coach);
+        int Style(string name) => styles.Single(s => s.Nombre == name).Id;
+        await Api.CreateControlAsync(new(100, Style("Libre"), "", 0, 65, new DateTime(2025, 3, 1), ana));
+        await Api.CreateControlAsync(new(50, Style("Espalda"), "", 0, 35, new DateTime(2025, 3, 2), betoFast.Id));
+        var page = this.Open("/rendimientos");
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".performance-history tbody tr").Count));
+
+        await page.Set(filter, value, ".performance-filters");
+        await page.Click("Filtrar");
+
+        page.WaitForAssertion(() => Assert.Contains(shown, Assert.Single(page.FindAll(".performance-history tbody tr")).TextContent));
+    }
+}
