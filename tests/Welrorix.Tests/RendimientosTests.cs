@@ -48,6 +48,31 @@ internal static class Issue8
         var todos = (await api.GetAthleteGroupsAsync(team.Id)).First(x => x.DeportistaId == athlete.Id && x.GrupoId != group.Id);
         return (team.Id, athlete.Id, todos.Id);
     }
+
+    /// <summary>Sesiones del entrenador en esas fechas, cada una con una serie de 400 m y otra de 200 m.</summary>
+    public static async Task<List<int>> SessionsAsync(WelrorixApiClient api, string coach, int team, params string[] days)
+    {
+        var folderId = (await api.GetFoldersAsync(coach)).First().Id;
+        var course = (await api.GetCoursesAsync(coach)).First().Id;
+        int Id(IEnumerable<(int Id, string Name)> items, string name) => items.Single(x => x.Name == name).Id;
+        var styles = (await api.GetStylesAsync(coach)).Select(x => (x.Id, x.Nombre));
+        var gear = (await api.GetEquipmentsAsync(coach)).Select(x => (x.Id, x.Nombre));
+        var intensities = (await api.GetIntensitiesAsync(coach)).Select(x => (x.Id, x.Nombre));
+        var types = (await api.GetSeriesTypesAsync(coach)).Select(x => (x.Id, x.Nombre));
+        var works = (await api.GetWorksAsync(coach)).Select(x => (x.Id, x.Detalle));
+        var ids = new List<int>();
+        foreach (var day in days)
+        {
+            var session = (await api.SaveSessionAsync(new(0, DateTime.Parse(day), team, course, folderId, "4x100 lib", coach)))!;
+            await api.ReplaceSeriesAsync(session.Id, [
+                new(0, 400, Id(intensities, "Aeróbico"), Id(types, "Intervalos"), 0, session.Id, "4x100 lib", Id(works, "Principal"), 0,
+                    [Id(styles, "Libre")], [Id(gear, "Paletas")]),
+                new(0, 200, Id(intensities, "Regenerativo"), Id(types, "Continua"), 0, session.Id, "200 esp", Id(works, "Calentamiento"), 0,
+                    [Id(styles, "Espalda")])]);
+            ids.Add(session.Id);
+        }
+        return ids;
+    }
 }
 
 public class RendimientosTests : AppTestContext

@@ -21,7 +21,7 @@ public class MisRegistros : ComponentBase
     private bool loading = true;
     private bool hasSearched;
     private string? error;
-    private DateTime macrocycleFrom = DateTime.Today.AddMonths(-6);
+    private DateTime macrocycleFrom = DateTime.Today.AddMonths(-6).AddDays(1);
     private DateTime macrocycleTo = DateTime.Today;
     private int macrocycleTeamId;
     private bool macrocycleLoading;

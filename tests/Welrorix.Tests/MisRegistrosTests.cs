@@ -1,0 +1,100 @@
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Storage;
+using Welrorix.Services;
+
+namespace Welrorix.Tests;
+
+public class MisRegistrosTests : AppTestContext
+{
+    private Task LogInAsync(string user) =>
+        Services.GetRequiredService<AuthService>().LoginAsync(new LoginRequest(user, "Clave123!", false));
+
+    /// <summary>
+    /// Nadadora enlazada (ACTIVO) al equipo del entrenador, con su asistencia marcada en esas sesiones
+    /// ("-" delante de la fecha: ausente) y un control de 100 m libre el día del primer presente; queda con la sesión iniciada.
+    /// </summary>
+    private async Task SwimmerAsync(params string[] days)
+    {
+        var coach = await SignInAsync("coach");
+        var (team, _, todos) = await Issue8.TeamAsync(Api);
+        await SignInAsync("ana", "Nadador", "coach@example.com");
+        await Api.SaveMyProfileAsync(new("", "Ana", "Pérez", "111", new DateOnly(2012, 3, 1), "", 1, "", "F", "", ""));
+        await LogInAsync("coach");
+        Assert.True(await Api.ApproveSwimmerLinkAsync(Assert.Single(await Api.GetPendingSwimmerLinksAsync()).Id));
+        var sessions = await Issue8.SessionsAsync(Api, coach, team, days.Select(d => d.TrimStart('-')).ToArray());
+        for (var i = 0; i < days.Length; i++) await Api.SaveAttendanceAsync(todos, sessions[i], !days[i].StartsWith('-'));
+        var libre = (await Api.GetStylesAsync(coach)).Single(s => s.Nombre == "Libre").Id;
+        var course = (await Api.GetCoursesAsync(coach)).First().Id;
+        await Api.CreateControlAsync(new(100, libre, "", course, 65.3, DateTime.Parse(days.First(d => d[0] != '-')), todos, "Competencia"));
+        await LogInAsync("ana");
+    }
+
+    [Fact]
+    public async Task A_linked_swimmer_sees_her_monthly_attendance_and_her_macrocycle_and_shares_its_pdf()
+    {
+        var day = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        await SwimmerAsync($"{day:yyyy-MM-dd}", $"-{day.AddDays(1):yyyy-MM-dd}", $"{day.AddDays(7):yyyy-MM-dd}", $"{day.AddDays(8):yyyy-MM-dd}");
+        var page = this.Open("/mis-registros");
+        await page.Set("Tipo de resumen", "Mensual");
+        await page.Set("Fecha", $"{day:yyyy-MM-dd}");
+        await page.Click("Consultar");
+
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll(".adminator-card tbody tr").Count));
+        Assert.Equal(["Sesiones registradas4", "Asistencias3", "Inasistencias1", "Porcentaje75 %"],
+            page.FindAll(".report-summary-grid:not(.swimmer-macrocycle-summary) > div").Select(x => x.TextContent));
+
+        await page.Click("Consultar avance");
+        page.WaitForAssertion(() => Assert.Equal(["Volumen total1800 m", "Prueba principal100 m Libre", "Objetivo"],
+            page.FindAll(".swimmer-macrocycle-summary > div").Select(x => x.TextContent)));
+        var report = page.Find(".swimmer-macrocycle-report-card").TextContent;
+        Assert.Contains($"Aeróbico{66.7:0.#} %", report);
+        Assert.Contains($"Regenerativo{33.3:0.#} %", report);
+        Assert.Contains($"{0.6:0.##}Aeróbico", report);
+        Assert.Contains($"{day:dd/MM/yyyy}Competencia100 m Libre1:05.3Piscina 25 m", report);
+
+        var pdf = Path.Combine(FileSystem.Current.CacheDirectory, "reporte-macrociclo-nadador.pdf");
+        File.Delete(pdf);
+        var console = Console.Out;
+        var shared = new StringWriter();
+        Console.SetOut(shared);
+        try { await page.Click("Descargar PDF"); }
+        finally { Console.SetOut(console); }
+        Assert.Contains("Reporte de macrociclo - Welrorix", File.ReadAllText(pdf, Encoding.Latin1));
+        Assert.Contains($"Compartir \"reporte-macrociclo-nadador.pdf\": {pdf}", shared.ToString());
+    }
+
+    [Theory]
+    [InlineData("Semanal", "2025-03-09", "Sesiones registradas2Asistencias1Inasistencias1Porcentaje50 %")]
+    [InlineData("Por fechas", "2025-03-10|2025-04-30", "Sesiones registradas3Asistencias3Inasistencias0Porcentaje100 %")]
+    [InlineData("Por fechas", "2025-04-30|2025-03-10", "La fecha final debe ser igual o posterior a la fecha inicial.")]
+    public async Task The_attendance_summary_covers_the_week_or_the_range_and_refuses_a_reversed_range(string type, string dates, string expected)
+    {
+        await SwimmerAsync("2025-03-03", "-2025-03-05", "2025-03-12", "2025-03-19", "2025-04-02");
+        var page = this.Open("/mis-registros");
+        await page.Set("Tipo de resumen", type);
+        var days = dates.Split('|');
+        await page.Set(days.Length == 1 ? "Fecha" : "Desde", days[0]);
+        if (days.Length == 2) await page.Set("Hasta", days[1]);
+        await page.Click("Consultar");
+
+        page.WaitForAssertion(() => Assert.Contains(expected,
+            string.Concat(page.FindAll(".alert-danger, .report-summary-grid:not(.swimmer-macrocycle-summary) > div").Select(x => x.TextContent))));
+    }
+
+    [Theory]
+    [InlineData("Desde", "El periodo debe ser válido y no superar seis meses.")]
+    [InlineData("Equipo", "Seleccione un equipo para consultar el reporte.")]
+    public async Task The_macrocycle_refuses_a_period_over_six_months_or_no_team(string field, string expected)
+    {
+        await SwimmerAsync($"{DateTime.Today.AddDays(-3):yyyy-MM-dd}");
+        var page = this.Open("/mis-registros");
+        const string card = ".swimmer-macrocycle-report-card";
+        page.WaitForAssertion(() => Assert.Contains("Delfines", page.Field("Equipo", card).TextContent));
+        await page.Set(field, field == "Equipo" ? "0" : $"{DateTime.Today.AddMonths(-6):yyyy-MM-dd}", card);
+        await page.Click("Consultar avance");
+
+        page.WaitForAssertion(() => Assert.Equal(expected, page.Find(".alert-danger").TextContent));
+        Assert.Empty(page.FindAll(".swimmer-macrocycle-summary"));
+    }
+}
