@@ -203,7 +203,7 @@ internal static class ReportRoutes
         var mainTest = controls.GroupBy(x => $"{x.Distance} m {x.Style}")
             .OrderByDescending(g => g.Count()).ThenByDescending(g => g.Max(x => x.Date)).FirstOrDefault()?.Key ?? "";
         var birth = athlete.Nacimiento.ToDateTime(TimeOnly.MinValue);
-        var age = to.Year - birth.Year - (to.DayOfYear < birth.DayOfYear ? 1 : 0);
+        var age = to.Year - birth.Year - (to < birth.AddYears(to.Year - birth.Year) ? 1 : 0);
         var name = string.Join(" ", new[] { athlete.Nombre, athlete.Apellido, athlete.Materno }.Where(x => !string.IsNullOrWhiteSpace(x)));
         return new ApiSwimmerMacrocycleReport(name, s.Teams[teamId].Nombre, Category(age), age, mainTest, "",
             series.Sum(x => x.Cantidad), Metrics(s, series, y => [y.IntensidadId]), weeks, controls, []);

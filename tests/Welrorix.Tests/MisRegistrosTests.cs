@@ -14,7 +14,7 @@ public class MisRegistrosTests : AppTestContext
     /// Nadadora enlazada (ACTIVO) al equipo del entrenador, con su asistencia marcada en esas sesiones
     /// ("-" delante de la fecha: ausente) y un control de 100 m libre el día del primer presente; queda con la sesión iniciada.
     /// </summary>
-    private async Task SwimmerAsync(params string[] days)
+    private async Task<(int Team, int Todos, string Coach)> SwimmerAsync(params string[] days)
     {
         var coach = await SignInAsync("coach");
         var (team, _, todos) = await Issue8.TeamAsync(Api);
@@ -28,6 +28,7 @@ public class MisRegistrosTests : AppTestContext
         var course = (await Api.GetCoursesAsync(coach)).First().Id;
         await Api.CreateControlAsync(new(100, libre, "", course, 65.3, DateTime.Parse(days.First(d => d[0] != '-')), todos, "Competencia"));
         await LogInAsync("ana");
+        return (team, todos, coach);
     }
 
     [Fact]
@@ -96,5 +97,24 @@ public class MisRegistrosTests : AppTestContext
 
         page.WaitForAssertion(() => Assert.Equal(expected, page.Find(".alert-danger").TextContent));
         Assert.Empty(page.FindAll(".swimmer-macrocycle-summary"));
+    }
+
+    [Fact]
+    public async Task The_macrocycle_counts_attended_sessions_by_monday_week_takes_the_most_frequent_test_and_the_age_at_its_end()
+    {
+        var (team, todos, coach) = await SwimmerAsync("2025-02-23", "2025-02-24", "-2025-02-25", "2025-02-27");
+        await LogInAsync("coach");
+        var espalda = (await Api.GetStylesAsync(coach)).Single(s => s.Nombre == "Espalda").Id;
+        foreach (var day in new[] { 24, 27 }) await Api.CreateControlAsync(new(50, espalda, "", 0, 33, new DateTime(2025, 2, day), todos));
+        await LogInAsync("ana");
+
+        var report = (await Api.GetSwimmerMacrocycleReportAsync(team, new DateTime(2025, 2, 1), new DateTime(2025, 3, 1)))!;
+
+        Assert.Equal(("Ana Pérez Ruiz", "50 m Espalda", 1800.0), (report.AthleteName, report.MainTest, report.TotalMeters));
+        Assert.Equal([(new DateTime(2025, 2, 17), 600.0, "Aeróbico"), (new DateTime(2025, 2, 24), 1200.0, "Aeróbico")],
+            report.WeeklyVolumes.Select(w => (w.Week, w.Meters, w.DominantIntensity)));
+        Assert.Equal(3, report.Controls.Count);
+        // Nacida el 01/03/2012: el 01/03/2025 cumple 13.
+        Assert.Equal((13, "Juvenil A"), (report.Age, report.Category));
     }
 }

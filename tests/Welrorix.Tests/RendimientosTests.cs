@@ -100,13 +100,8 @@ public class RendimientosTests : AppTestContext
         await page.Click("Guardar rendimiento");
 
         page.WaitForAssertion(() => Assert.Contains("Rendimiento guardado correctamente.", page.Find(".alert-success").TextContent));
-        var row = page.Find(".performance-history tbody tr").TextContent;
-        Assert.Contains("Pérez Ana", row);
-        Assert.Contains("Competencia", row);
-        Assert.Contains("100 m", row);
-        Assert.Contains("Espalda", row);
-        Assert.Contains("Piscina 25 m", row);
-        Assert.Contains("61.5 s", row);
+        Assert.Equal($"{DateTime.Today:dd/MM/yyyy}|Pérez Ana|Competencia|100 m|Espalda|Piscina 25 m|61.5 s|Ver largos",
+            string.Join("|", page.Find(".performance-history tbody tr").Children.Select(c => c.TextContent)));
         await page.Click("Ver largos");
         page.WaitForAssertion(() => Assert.Equal(["1|15|14.5 s", "2|16|15.5 s", "3|16|15 s", "4|17|16.5 s"],
             page.FindAll(".performance-laps-table tbody tr").Select(r => string.Join("|", r.Children.Select(c => c.TextContent)))));
@@ -116,9 +111,10 @@ public class RendimientosTests : AppTestContext
 public class RendimientosRulesTests : AppTestContext
 {
     [Theory]
-    [InlineData("", "Complete deportista, distancia, estilo, piscina y tiempo total.")]
-    [InlineData("3000", "Revise los tiempos: la suma de los parciales (40.00) no coincide con el tiempo total (60.50).")]
-    public async Task An_incomplete_control_or_one_whose_partials_differ_shows_its_message_and_saves_nothing(string secondLap, string expected)
+    [InlineData("incompleto", "Complete deportista, distancia, estilo, piscina y tiempo total.")]
+    [InlineData("parciales", "Revise los tiempos: la suma de los parciales (40.00) no coincide con el tiempo total (60.50).")]
+    [InlineData("sin equipo", "No se pudo guardar el rendimiento.")]
+    public async Task An_incomplete_or_mismatched_or_refused_control_shows_its_message_and_saves_nothing(string fault, string expected)
     {
         await SignInAsync("coach");
         var (team, athlete, _) = await Issue8.TeamAsync(Api);
@@ -127,20 +123,22 @@ public class RendimientosRulesTests : AppTestContext
         const string form = ".performance-editor-form";
         page.WaitForAssertion(() => Assert.NotEmpty(page.Field("Estilo", form).Children.Skip(1)));
         await page.Set("Estilo", "Libre", form);
-        if (secondLap.Length > 0)
+        if (fault != "incompleto") await page.Set("Tiempo total", "60.5", form);
+        if (fault == "parciales")
         {
-            await page.Set("Tiempo total", "60.5", form);
             await page.Set("Distancia", "100", form);
             await page.Click("Generar largos");
             await page.Lap(1, "1000");
-            await page.Lap(3, secondLap);
+            await page.Lap(3, "3000");
         }
+        // El equipo se borra mientras la página sigue abierta: el backend rechaza el control.
+        if (fault == "sin equipo") await Api.DeleteTeamAsync(team);
 
         await page.Click("Guardar rendimiento");
 
         page.WaitForAssertion(() => Assert.Contains(expected, page.Find("main").TextContent));
         Assert.Empty(page.FindAll(".alert-success"));
-        Assert.Empty(await Api.GetControlsByTeamAsync(team, null, null, null, null, null));
+        if (fault != "sin equipo") Assert.Empty(await Api.GetControlsByTeamAsync(team, null, null, null, null, null));
     }
 
     [Theory]

@@ -1,6 +1,7 @@
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Storage;
 
 namespace Welrorix.Tests;
 
@@ -98,6 +99,19 @@ public class ReportesTests : AppTestContext
 
         page.WaitForAssertion(() => Assert.Equal("Primero consulta un periodo con sesiones para poder exportar el reporte.", page.Find(".report-filter-card .alert-danger").TextContent));
         Assert.Empty(Directory.GetFiles(folder));
+    }
+
+    [Theory]
+    [InlineData("", "No se encontró el perfil del entrenador.")]
+    [InlineData("otro-perfil", "No tienes permiso para esta operación.")]
+    public async Task Without_the_coachs_own_profile_the_report_shows_why(string profile, string expected)
+    {
+        await SessionsAsync("2025-03-10");
+        await SecureStorage.Default.SetAsync("welrorix_profile_id", profile);
+        var page = this.Open("/reportes");
+        await page.Click("Consultar");
+
+        page.WaitForAssertion(() => Assert.Equal(expected, page.Find(".report-filter-card .alert-danger").TextContent));
     }
 
     protected override void Dispose(bool disposing)
