@@ -31,12 +31,22 @@ public class MisRegistrosTests : AppTestContext
         return (team, todos, coach);
     }
 
+    private const string Card = ".swimmer-macrocycle-report-card";
+
+    /// <summary>Abre la página cuando ya cargó los equipos enlazados.</summary>
+    private IRenderedComponent<Welrorix.Components.Routes> OpenMine()
+    {
+        var page = this.Open("/mis-registros");
+        page.WaitForAssertion(() => Assert.Contains("Delfines", page.Field("Equipo", Card).TextContent));
+        return page;
+    }
+
     [Fact]
     public async Task A_linked_swimmer_sees_her_monthly_attendance_and_her_macrocycle_and_shares_its_pdf()
     {
         var day = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
         await SwimmerAsync($"{day:yyyy-MM-dd}", $"-{day.AddDays(1):yyyy-MM-dd}", $"{day.AddDays(7):yyyy-MM-dd}", $"{day.AddDays(8):yyyy-MM-dd}");
-        var page = this.Open("/mis-registros");
+        var page = OpenMine();
         await page.Set("Tipo de resumen", "Mensual");
         await page.Set("Fecha", $"{day:yyyy-MM-dd}");
         await page.Click("Consultar");
@@ -48,7 +58,7 @@ public class MisRegistrosTests : AppTestContext
         await page.Click("Consultar avance");
         page.WaitForAssertion(() => Assert.Equal(["Volumen total1800 m", "Prueba principal100 m Libre", "Objetivo"],
             page.FindAll(".swimmer-macrocycle-summary > div").Select(x => x.TextContent)));
-        var report = page.Find(".swimmer-macrocycle-report-card").TextContent;
+        var report = page.Find(Card).TextContent;
         Assert.Contains($"Aeróbico{66.7:0.#} %", report);
         Assert.Contains($"Regenerativo{33.3:0.#} %", report);
         Assert.Contains($"{0.6:0.##}Aeróbico", report);
@@ -72,7 +82,7 @@ public class MisRegistrosTests : AppTestContext
     public async Task The_attendance_summary_covers_the_week_or_the_range_and_refuses_a_reversed_range(string type, string dates, string expected)
     {
         await SwimmerAsync("2025-03-03", "-2025-03-05", "2025-03-12", "2025-03-19", "2025-04-02");
-        var page = this.Open("/mis-registros");
+        var page = OpenMine();
         await page.Set("Tipo de resumen", type);
         var days = dates.Split('|');
         await page.Set(days.Length == 1 ? "Fecha" : "Desde", days[0]);
@@ -89,10 +99,8 @@ public class MisRegistrosTests : AppTestContext
     public async Task The_macrocycle_refuses_a_period_over_six_months_or_no_team(string field, string expected)
     {
         await SwimmerAsync($"{DateTime.Today.AddDays(-3):yyyy-MM-dd}");
-        var page = this.Open("/mis-registros");
-        const string card = ".swimmer-macrocycle-report-card";
-        page.WaitForAssertion(() => Assert.Contains("Delfines", page.Field("Equipo", card).TextContent));
-        await page.Set(field, field == "Equipo" ? "0" : $"{DateTime.Today.AddMonths(-6):yyyy-MM-dd}", card);
+        var page = OpenMine();
+        await page.Set(field, field == "Equipo" ? "0" : $"{DateTime.Today.AddMonths(-6):yyyy-MM-dd}", Card);
         await page.Click("Consultar avance");
 
         page.WaitForAssertion(() => Assert.Equal(expected, page.Find(".alert-danger").TextContent));

@@ -121,7 +121,7 @@ public class RendimientosRulesTests : AppTestContext
         var page = this.Open($"/rendimientos?athleteId={athlete}");
         await page.Click("Nuevo rendimiento");
         const string form = ".performance-editor-form";
-        page.WaitForAssertion(() => Assert.NotEmpty(page.Field("Estilo", form).Children.Skip(1)));
+        page.WaitForAssertion(() => Assert.NotEqual("0", page.Field("Deportista", form).GetAttribute("value")));
         await page.Set("Estilo", "Libre", form);
         if (fault != "incompleto") await page.Set("Tiempo total", "60.5", form);
         if (fault == "parciales")
