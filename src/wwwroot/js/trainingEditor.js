@@ -17,6 +17,10 @@ window.trainingEditor = {
                 dotNetRef.invokeMethodAsync("CloseEditorSuggestions");
             }
         });
+        // La tecla soltada de Escape no llega al componente: volvería a abrir las sugerencias.
+        textarea.addEventListener("keyup", event => {
+            if (event.key === "Escape") event.stopPropagation();
+        });
     },
 
     getCaretPosition(textarea) {
@@ -38,8 +42,12 @@ window.trainingEditor = {
         textarea.setSelectionRange(position, position);
     },
 
+    // El cursor queda tras el texto nuevo, o en su sitio si estaba después del tramo reemplazado.
     replaceRange(textarea, start, end, text) {
+        const caret = textarea.selectionEnd;
         textarea.setRangeText(text, start, end, "end");
+        const moved = caret + text.length - (end - start);
+        if (caret > end) textarea.setSelectionRange(moved, moved);
         textarea.focus();
         return textarea.value;
     },
