@@ -66,8 +66,9 @@ internal static class CatalogRoutes
             return Results.Ok();
         });
 
+        // También las lee quien observa una sesión de esa carpeta (staff aceptado del equipo).
         api.MapGet("savedworks/folder/{folderId:int}", (int folderId, Caller c) =>
-            c.Folder(folderId) ?? Results.Ok(c.S.SavedWorks.Values.Where(w => w.FolderId == folderId)
+            (c.S.Sessions.Values.Any(s => s.FolderId == folderId && c.Team(s.EquipoId, write: false) is null) ? null : c.Folder(folderId)) ?? Results.Ok(c.S.SavedWorks.Values.Where(w => w.FolderId == folderId)
                 .OrderByDescending(w => w.FechaActualizacion).ThenByDescending(w => w.Id).ToList()));
 
         // El texto se guarda tal cual (tabulaciones incluidas).

@@ -136,7 +136,7 @@ public partial class Entrenamientos : IAsyncDisposable
 
     private async Task ObserveSession(ApiSession session)
     {
-        await OpenSession(session);
+        await OpenSession(session, true);
         observingMode = true;
         showConfigurationEditor = false;
         showModelSeriesMenu = false;
