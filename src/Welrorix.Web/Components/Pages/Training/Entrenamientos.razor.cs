@@ -177,6 +177,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
         sessionId = 0;
         editing = true;
         writtenText = string.Empty;
+        convertedSeries = new();
         ResetActiveSeries();
         sessionDay = DateTime.Today;
         sessionTime = TimeOnly.FromDateTime(DateTime.Now);
