@@ -159,8 +159,8 @@ public class CuentaTests : AppTestContext
 
         app.Find(".adminator-back-button").Click();
 
+        app.WaitForAssertion(() => Assert.Single(JSInterop.Invocations["history.back"]));
         Assert.Empty(app.FindAll(".adminator-dialog"));
-        Assert.Single(JSInterop.Invocations["history.back"]);
     }
 
     [Fact]
@@ -190,6 +190,6 @@ public class CuentaTests : AppTestContext
         var app = Open("/login");
         Assert.Contains("Correo confirmado.", app.Find(".email-confirmed-app-alert").TextContent);
         app.Find(".email-confirmed-app-alert button").Click();
-        Assert.Empty(app.FindAll(".email-confirmed-app-alert"));
+        app.WaitForAssertion(() => Assert.Empty(app.FindAll(".email-confirmed-app-alert")));
     }
 }

@@ -7,23 +7,6 @@ using Welrorix.Services;
 
 namespace Welrorix.Tests;
 
-/// <summary>Acciones de usuario sobre lo renderizado (pruebas de la issue 6).</summary>
-internal static class Ui
-{
-    public static Task Click<T>(this IRenderedComponent<T> cut, string text, int index = 0) where T : IComponent =>
-        cut.FindAll("button").Where(b => b.TextContent.Trim() == text).ElementAt(index).ClickAsync(new MouseEventArgs());
-
-    public static Task Set(this IElement element, object value) => element.ChangeAsync(new ChangeEventArgs { Value = value });
-
-    /// <summary>Vuelve a iniciar sesión con una cuenta ya registrada por SignInAsync.</summary>
-    public static async Task LogInAsync(this IServiceProvider services, string userName) =>
-        Assert.True((await services.GetRequiredService<AuthService>().LoginAsync(new LoginRequest(userName, "Clave123!", false))).Success);
-
-    /// <summary>El nadador guarda su perfil con ese DNI (pide enlace al entrenador que lo invitó).</summary>
-    public static Task SaveProfileAsync(this WelrorixApiClient api, string dni) =>
-        api.SaveMyProfileAsync(new("", "Leo", "Soto", dni, new DateOnly(2011, 5, 5), "", 1, "", "M", "", ""));
-}
-
 public class EquiposTests : AppTestContext
 {
     [Fact]

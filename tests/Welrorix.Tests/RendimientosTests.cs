@@ -7,37 +7,9 @@ using Welrorix.Services;
 
 namespace Welrorix.Tests;
 
-/// <summary>Acciones de usuario y datos de partida de las pruebas de la issue 8.</summary>
+/// <summary>Datos de partida de las pruebas de la issue 8.</summary>
 internal static class Issue8
 {
-    // Buscar y disparar en el mismo turno del renderizador: el layout puede volver a renderizar entre medias.
-    public static Task Click<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
-        cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new MouseEventArgs()));
-
-    public static Task Set<T>(this IRenderedComponent<T> cut, Func<IElement> find, Func<IElement, object> value) where T : IComponent =>
-        cut.InvokeAsync(() => { var e = find(); return e.ChangeAsync(new ChangeEventArgs { Value = value(e) }); });
-
-    public static Task Set<T>(this IRenderedComponent<T> cut, string label, string value, string within = "main") where T : IComponent =>
-        cut.Set(() => cut.Field(label, within), e => e.TagName == "SELECT" && !int.TryParse(value, out _) ? e.Option(value) : value);
-
-    /// <summary>El campo cuya etiqueta empieza por el texto dado.</summary>
-    public static IElement Field<T>(this IRenderedComponent<T> cut, string label, string within = "main") where T : IComponent =>
-        cut.FindAll($"{within} label").First(l => l.TextContent.Trim().StartsWith(label)).QuerySelector("input, select")!;
-
-    public static string Option(this IElement select, string text) =>
-        select.QuerySelectorAll("option").First(o => o.TextContent == text).GetAttribute("value")!;
-
-    public static Task Lap<T>(this IRenderedComponent<T> cut, int input, string value) where T : IComponent =>
-        cut.Set(() => cut.FindAll(".performance-lap-row input")[input], _ => value);
-
-    public static IRenderedComponent<Routes> Open(this BunitContext context, string url)
-    {
-        context.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
-        var page = context.Render<Routes>();
-        page.WaitForElement("h1.adminator-page-title");
-        return page;
-    }
-
     /// <summary>Equipo del entrenador con un nadador (en "Todos" y en un grupo "Velocidad").</summary>
     public static async Task<(int Team, int Athlete, int Todos)> TeamAsync(WelrorixApiClient api, string dni = "111")
     {

@@ -34,7 +34,7 @@ public class StaffTests : AppTestContext
         await Services.LogInAsync("bob");
         page = Render<Routes>();
         page.WaitForAssertion(() => Assert.Contains("Te han invitado a colaborar en el equipo Delfines.", page.Find(".staff-invitation-banner").TextContent));
-        Assert.Equal("Delfines", page.FindAll(".mt-3")[1].QuerySelector("td")!.TextContent);
+        page.WaitForAssertion(() => Assert.Equal("Delfines", page.FindAll(".mt-3")[1].QuerySelector("td")?.TextContent));
         await page.Click("Aceptar invitación");
         Assert.EndsWith("/entrenamientos", nav.Uri);
         page.WaitForAssertion(() => Assert.Equal(["Observar"], page.FindAll(".session-row .athlete-actions-menu-panel button").Select(x => x.TextContent)));
