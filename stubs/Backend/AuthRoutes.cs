@@ -18,10 +18,10 @@ internal static class AuthRoutes
         root.MapPost("api/auth/register", (RegisterRequest r, HttpRequest http, BackendStore s) =>
         {
             if (string.IsNullOrWhiteSpace(r.UserName) || string.IsNullOrWhiteSpace(r.Email) || string.IsNullOrWhiteSpace(r.Password))
-                return E.Bad("Completa el usuario, el correo y la contraseña.");
-            if (r.Role is not ("Entrenador" or "Nadador")) return E.Bad("El tipo de cuenta debe ser Entrenador o Nadador.");
-            if (s.Users.Any(u => BackendStore.Same(u.UserName, r.UserName))) return E.Bad("El nombre de usuario ya está en uso.");
-            if (s.Users.Any(u => BackendStore.Same(u.Email, r.Email))) return E.Bad("El correo electrónico ya está registrado.");
+                return Errors.Bad("Completa el usuario, el correo y la contraseña.");
+            if (r.Role is not ("Entrenador" or "Nadador")) return Errors.Bad("El tipo de cuenta debe ser Entrenador o Nadador.");
+            if (s.Users.Any(u => BackendStore.Same(u.UserName, r.UserName))) return Errors.Bad("El nombre de usuario ya está en uso.");
+            if (s.Users.Any(u => BackendStore.Same(u.Email, r.Email))) return Errors.Bad("El correo electrónico ya está registrado.");
             var salt = RandomNumberGenerator.GetBytes(16);
             var user = new User
             {
@@ -39,7 +39,7 @@ internal static class AuthRoutes
 
         root.MapGet("api/auth/confirm", (string user, BackendStore s, IConfiguration config) =>
         {
-            if (s.UserById(user) is not { } u) return E.NotFound("No existe el usuario.");
+            if (s.UserById(user) is not { } u) return Errors.NotFound("No existe el usuario.");
             u.Confirmed = true;
             return Results.Redirect($"{config["App:Url"]}email-confirmado");
         });
@@ -48,7 +48,7 @@ internal static class AuthRoutes
         {
             var u = s.Users.FirstOrDefault(x => BackendStore.Same(x.UserName, r.UserNameOrEmail) || BackendStore.Same(x.Email, r.UserNameOrEmail));
             if (u is null || !CryptographicOperations.FixedTimeEquals(u.PasswordHash, BackendStore.Hash(r.Password ?? "", u.Salt)))
-                return E.Bad("Usuario o contraseña incorrectos.");
+                return Errors.Bad("Usuario o contraseña incorrectos.");
             var done = u.Profile is not null;
             return Results.Ok(new LoginResponse(IssueToken(s, u, r.RememberMe), u.Id, done ? u.Id : null, done));
         });
@@ -64,21 +64,21 @@ internal static class AuthRoutes
         });
 
         // Membresía: sustituto de cobros, siempre sin pagar (solo una prueba en proceso la activa).
-        api.MapGet("memberships/status", (Caller c) => new ApiMembershipStatus(c.U.Paid, c.U.Role, null,
-            c.U.Paid ? null : "No tienes una membresía activa."));
-        api.MapPost("memberships/trial/renew", () => E.Text(402, "La renovación no está disponible."));
+        api.MapGet("memberships/status", (Caller c) => new ApiMembershipStatus(c.User.Paid, c.User.Role, null,
+            c.User.Paid ? null : "No tienes una membresía activa."));
+        api.MapPost("memberships/trial/renew", () => Errors.Text(402, "La renovación no está disponible."));
 
         api.MapGet("profiles/me", (Caller c) =>
-            c.U.Profile is { } p ? Results.Ok(p) : E.NotFound("Aún no has completado tu perfil."));
+            c.User.Profile is { } p ? Results.Ok(p) : Errors.NotFound("Aún no has completado tu perfil."));
 
         api.MapPut("profiles/me", (ApiProfile p, Caller c) =>
         {
-            var s = c.S;
+            var s = c.Store;
             var saved = p with { Id = c.Id, UserId = c.Id };
-            c.U.Profile = saved;
+            c.User.Profile = saved;
             // Un nadador invitado por un entrenador pide enlace con los deportistas de ese entrenador con su DNI.
-            var coach = s.Users.FirstOrDefault(u => u.Role == "Entrenador" && BackendStore.Same(u.Email, c.U.InvitadoPor));
-            if (c.U.Role == "Nadador" && coach is not null && !string.IsNullOrWhiteSpace(saved.Dni))
+            var coach = s.Users.FirstOrDefault(u => u.Role == "Entrenador" && BackendStore.Same(u.Email, c.User.InvitadoPor));
+            if (c.User.Role == "Nadador" && coach is not null && !string.IsNullOrWhiteSpace(saved.Dni))
             {
                 var matches = s.Athletes.Values.Where(a => a.Visible && BackendStore.Same(a.Dni, saved.Dni)
                     && s.Teams.TryGetValue(a.EquipoId, out var t) && t.Visible && t.UsuarioId == coach.Id).ToList();

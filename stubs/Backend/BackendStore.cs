@@ -187,30 +187,30 @@ internal sealed record Invitation(int Id, int EquipoId, string Email, DateOnly F
 /// <summary>Quien llama (por su token) y el almacén; da los controles de propiedad.</summary>
 internal sealed class Caller(BackendStore store)
 {
-    public BackendStore S { get; } = store;
-    public User U { get; set; } = null!;
-    public string Id => U.Id;
+    public BackendStore Store { get; } = store;
+    public User User { get; set; } = null!;
+    public string Id => User.Id;
 
     /// <summary>Solo el propio usuario puede consultar lo que cuelga de su id.</summary>
-    public IResult? Self(string userId) => userId == U.Id ? null : E.Forbidden;
+    public IResult? Self(string userId) => userId == User.Id ? null : Errors.Forbidden;
 
     /// <summary>Equipo visible: escribir exige ser el dueño; leer admite al staff aceptado.</summary>
     public IResult? Team(int teamId, bool write = true)
     {
-        if (!S.Teams.TryGetValue(teamId, out var t) || !t.Visible) return E.NotFound("No existe el equipo.");
-        return t.UsuarioId == U.Id || (!write && S.IsStaff(teamId, U)) ? null : E.Forbidden;
+        if (!Store.Teams.TryGetValue(teamId, out var t) || !t.Visible) return Errors.NotFound("No existe el equipo.");
+        return t.UsuarioId == User.Id || (!write && Store.IsStaff(teamId, User)) ? null : Errors.Forbidden;
     }
 
     public IResult? Group(int groupId, bool write = true) =>
-        S.Groups.TryGetValue(groupId, out var g) && g.Visible ? Team(g.EquipoId, write) : E.NotFound("No existe el grupo.");
+        Store.Groups.TryGetValue(groupId, out var g) && g.Visible ? Team(g.EquipoId, write) : Errors.NotFound("No existe el grupo.");
 
     public IResult? Folder(int folderId) =>
-        !S.Folders.TryGetValue(folderId, out var f) || !f.Visible ? E.NotFound("No existe la carpeta.")
-        : f.UsuarioId == U.Id ? null : E.Forbidden;
+        !Store.Folders.TryGetValue(folderId, out var f) || !f.Visible ? Errors.NotFound("No existe la carpeta.")
+        : f.UsuarioId == User.Id ? null : Errors.Forbidden;
 }
 
 /// <summary>Errores como texto plano en español (el cliente de la app los muestra tal cual).</summary>
-internal static class E
+internal static class Errors
 {
     public static IResult Text(int status, string message) => Results.Text(message, "text/plain", Encoding.UTF8, status);
     public static IResult NotFound(string message) => Text(404, message);

@@ -17,7 +17,7 @@ internal static class CatalogRoutes
             api.MapGet($"{kind}/All/user/{{userId}}", (string userId, Caller c) =>
             {
                 if (c.Self(userId) is { } denied) return denied;
-                var items = c.S.VisibleCatalog(kind, userId).ToList();
+                var items = c.Store.VisibleCatalog(kind, userId).ToList();
                 return kind switch
                 {
                     "works" => Results.Ok(items.Select(x => new ApiWorkCatalogItem(x.Id, x.Nombre, x.UsuarioId, x.UsuarioId != null, x.Visible)).ToList()),
@@ -30,61 +30,61 @@ internal static class CatalogRoutes
             {
                 if (!string.IsNullOrWhiteSpace(r.UsuarioId) && c.Self(r.UsuarioId) is { } denied) return denied;
                 var code = (r.Abreviatura ?? "").Trim();
-                if (code.Length > 0 && c.S.VisibleCatalog(kind, c.Id).Any(x => BackendStore.Same(x.Abreviatura, code)))
-                    return E.Text(409, $"La abreviatura “{code}” ya está registrada.");
-                var item = new Catalog(c.S.NextId(), kind, (r.Nombre ?? "").Trim(), code, c.Id, true);
-                c.S.Catalogs[item.Id] = item;
+                if (code.Length > 0 && c.Store.VisibleCatalog(kind, c.Id).Any(x => BackendStore.Same(x.Abreviatura, code)))
+                    return Errors.Text(409, $"La abreviatura “{code}” ya está registrada.");
+                var item = new Catalog(c.Store.NextId(), kind, (r.Nombre ?? "").Trim(), code, c.Id, true);
+                c.Store.Catalogs[item.Id] = item;
                 return Results.Ok(ToItem(item));
             });
 
             // Solo los registros propios; se ocultan para que las sesiones sigan nombrándolos.
             api.MapDelete($"{kind}/{{id:int}}", (int id, Caller c) =>
             {
-                if (!c.S.Catalogs.TryGetValue(id, out var x) || x.Kind != kind || !x.Visible) return E.NotFound("No existe el registro.");
-                if (x.UsuarioId != c.Id) return E.Forbidden;
-                c.S.Catalogs[id] = x with { Visible = false };
+                if (!c.Store.Catalogs.TryGetValue(id, out var x) || x.Kind != kind || !x.Visible) return Errors.NotFound("No existe el registro.");
+                if (x.UsuarioId != c.Id) return Errors.Forbidden;
+                c.Store.Catalogs[id] = x with { Visible = false };
                 return Results.Ok();
             });
         }
 
         api.MapGet("folders/All/user/{userId}", (string userId, Caller c) =>
-            c.Self(userId) ?? Results.Ok(c.S.Folders.Values.Where(f => f.UsuarioId == userId && f.Visible).OrderBy(f => f.Id).ToList()));
+            c.Self(userId) ?? Results.Ok(c.Store.Folders.Values.Where(f => f.UsuarioId == userId && f.Visible).OrderBy(f => f.Id).ToList()));
 
         api.MapPost("folders", (FolderRequest r, Caller c) =>
         {
-            var folder = new ApiFolder(c.S.NextId(), (r.Nombre ?? "").Trim(), c.Id, true);
-            c.S.Folders[folder.Id] = folder;
+            var folder = new ApiFolder(c.Store.NextId(), (r.Nombre ?? "").Trim(), c.Id, true);
+            c.Store.Folders[folder.Id] = folder;
             return Results.Ok(folder);
         });
 
         api.MapDelete("folders/{id:int}", (int id, Caller c) =>
         {
             if (c.Folder(id) is { } denied) return denied;
-            var folder = c.S.Folders[id];
-            if (folder.Nombre == "Principal") return E.Bad("La carpeta Principal no se puede borrar.");
-            c.S.Folders[id] = folder with { Visible = false };
+            var folder = c.Store.Folders[id];
+            if (folder.Nombre == "Principal") return Errors.Bad("La carpeta Principal no se puede borrar.");
+            c.Store.Folders[id] = folder with { Visible = false };
             return Results.Ok();
         });
 
         // También las lee quien observa una sesión de esa carpeta (staff aceptado del equipo).
         api.MapGet("savedworks/folder/{folderId:int}", (int folderId, Caller c) =>
-            (c.S.Sessions.Values.Any(s => s.FolderId == folderId && c.Team(s.EquipoId, write: false) is null) ? null : c.Folder(folderId)) ?? Results.Ok(c.S.SavedWorks.Values.Where(w => w.FolderId == folderId)
+            (c.Store.Sessions.Values.Any(s => s.FolderId == folderId && c.Team(s.EquipoId, write: false) is null) ? null : c.Folder(folderId)) ?? Results.Ok(c.Store.SavedWorks.Values.Where(w => w.FolderId == folderId)
                 .OrderByDescending(w => w.FechaActualizacion).ThenByDescending(w => w.Id).ToList()));
 
         // El texto se guarda tal cual (tabulaciones incluidas).
         api.MapPost("savedworks", (SavedWorkRequest r, Caller c) =>
         {
             if (c.Folder(r.FolderId) is { } denied) return denied;
-            var work = new ApiSavedWork(c.S.NextId(), r.Nombre ?? "", r.Texto ?? "", r.FolderId, c.S.Folders[r.FolderId].Nombre, DateTime.Now);
-            c.S.SavedWorks[work.Id] = work;
+            var work = new ApiSavedWork(c.Store.NextId(), r.Nombre ?? "", r.Texto ?? "", r.FolderId, c.Store.Folders[r.FolderId].Nombre, DateTime.Now);
+            c.Store.SavedWorks[work.Id] = work;
             return Results.Ok(work);
         });
 
         api.MapDelete("savedworks/{id:int}", (int id, Caller c) =>
         {
-            if (!c.S.SavedWorks.TryGetValue(id, out var w)) return E.NotFound("No existe la serie modelo.");
-            if (c.S.Folders[w.FolderId].UsuarioId != c.Id) return E.Forbidden;
-            c.S.SavedWorks.Remove(id);
+            if (!c.Store.SavedWorks.TryGetValue(id, out var w)) return Errors.NotFound("No existe la serie modelo.");
+            if (c.Store.Folders[w.FolderId].UsuarioId != c.Id) return Errors.Forbidden;
+            c.Store.SavedWorks.Remove(id);
             return Results.Ok();
         });
     }

@@ -19,9 +19,9 @@ var root = app.MapGroup("").AddEndpointFilter(async (ctx, next) =>
 var api = root.MapGroup("api").AddEndpointFilter(async (ctx, next) =>
 {
     var caller = ctx.HttpContext.RequestServices.GetRequiredService<Caller>();
-    var user = AuthRoutes.ReadToken(caller.S, ctx.HttpContext.Request.Headers.Authorization.ToString());
-    if (user is null) return E.Text(401, "Sesión no válida o vencida. Inicia sesión de nuevo.");
-    caller.U = user;
+    var user = AuthRoutes.ReadToken(caller.Store, ctx.HttpContext.Request.Headers.Authorization.ToString());
+    if (user is null) return Errors.Text(401, "Sesión no válida o vencida. Inicia sesión de nuevo.");
+    caller.User = user;
     return await next(ctx);
 });
 

@@ -9,20 +9,20 @@ internal static class ReportRoutes
 {
     private const string Xlsx = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
     private static readonly string[] TemplateHeader = ["Nombre", "Apellido", "Materno", "DNI", "Nacimiento", "Sexo"];
-    private static IResult NoPeriod => E.Bad("Indica el periodo con from y to (yyyy-MM-dd).");
+    private static IResult NoPeriod => Errors.Bad("Indica el periodo con from y to (yyyy-MM-dd).");
 
     public static void Map(RouteGroupBuilder root, RouteGroupBuilder api)
     {
-        api.MapGet("reports/dashboard", (string? date, Caller c) => Dashboard(c, E.Day(date) ?? DateTime.Today));
+        api.MapGet("reports/dashboard", (string? date, Caller c) => Dashboard(c, Errors.Day(date) ?? DateTime.Today));
 
         api.MapGet("reports/user/{profileId}", (string profileId, string? from, string? to, Caller c) =>
-            c.Self(profileId) ?? (Period(from, to) is (var f, var t) ? Results.Ok(Daily(c.S, profileId, f, t)) : NoPeriod));
+            c.Self(profileId) ?? (Period(from, to) is (var f, var t) ? Results.Ok(Daily(c.Store, profileId, f, t)) : NoPeriod));
 
         api.MapGet("reports/user/{profileId}/{format}", (string profileId, string format, string? from, string? to, Caller c) =>
         {
             if (c.Self(profileId) is { } denied) return denied;
             if (Period(from, to) is not (var f, var t)) return NoPeriod;
-            var rows = Daily(c.S, profileId, f, t);
+            var rows = Daily(c.Store, profileId, f, t);
             return format switch
             {
                 "pdf" => Results.File(Pdf.Write(new[] { "Reporte de entrenamientos - Welrorix", $"Periodo: {f:dd/MM/yyyy} al {t:dd/MM/yyyy}",
@@ -30,21 +30,21 @@ internal static class ReportRoutes
                     .Concat(rows.Select(r => $"{r.Date:dd/MM/yyyy HH:mm}  Total {r.Total:0} m  |  Trabajo: {Text(r.Works)}  |  Intensidad: {Text(r.Intensities)}  |  Estilos: {Text(r.Styles)}  |  Equipamiento: {Text(r.Equipment)}  |  Tipo: {Text(r.SeriesTypes)}"))),
                     "application/pdf", "reporte-welrorix.pdf"),
                 "excel" => Results.File(ReportWorkbook(rows), Xlsx, "reporte-welrorix.xlsx"),
-                _ => E.NotFound("Formato desconocido: usa pdf o excel.")
+                _ => Errors.NotFound("Formato desconocido: usa pdf o excel.")
             };
         });
 
         api.MapGet("reports/swimmer/attendance", (string? from, string? to, string? teamId, Caller c) =>
-            Period(from, to) is (var f, var t) ? Results.Ok(SwimmerAttendance(c, f, t, E.Int(teamId))) : NoPeriod);
+            Period(from, to) is (var f, var t) ? Results.Ok(SwimmerAttendance(c, f, t, Errors.Int(teamId))) : NoPeriod);
 
         api.MapGet("reports/swimmer/macrocycle", (string? teamId, string? from, string? to, Caller c) =>
             Period(from, to) is not (var f, var t) ? NoPeriod
-            : Macrocycle(c, E.Int(teamId) ?? 0, f, t) is { } report ? Results.Ok(report) : NoAthlete);
+            : Macrocycle(c, Errors.Int(teamId) ?? 0, f, t) is { } report ? Results.Ok(report) : NoAthlete);
 
         api.MapGet("reports/swimmer/macrocycle/pdf", (string? teamId, string? from, string? to, Caller c) =>
         {
             if (Period(from, to) is not (var f, var t)) return NoPeriod;
-            if (Macrocycle(c, E.Int(teamId) ?? 0, f, t) is not { } r) return NoAthlete;
+            if (Macrocycle(c, Errors.Int(teamId) ?? 0, f, t) is not { } r) return NoAthlete;
             var lines = new List<string> { "Reporte de macrociclo - Welrorix", $"Nadador: {r.AthleteName}", $"Equipo: {r.Team}",
                 $"Edad: {r.Age}   Categoría: {r.Category}", $"Periodo: {f:dd/MM/yyyy} al {t:dd/MM/yyyy}",
                 $"Metros entrenados: {r.TotalMeters:0} m", $"Prueba principal: {(r.MainTest.Length > 0 ? r.MainTest : "-")}", "", "Distribución de intensidad:" };
@@ -71,18 +71,18 @@ internal static class ReportRoutes
         {
             if (c.Team(teamId) is { } denied) return denied;
             var file = request.HasFormContentType ? (await request.ReadFormAsync()).Files["file"] : null;
-            if (file is null) return E.Bad("Adjunta el archivo Excel (.xlsx) en el campo \"file\".");
+            if (file is null) return Errors.Bad("Adjunta el archivo Excel (.xlsx) en el campo \"file\".");
             XLWorkbook book;
             try { book = new XLWorkbook(file.OpenReadStream()); }
-            catch (Exception) { return E.Bad("El archivo no es un Excel (.xlsx) válido."); }
-            using (book) return Import(c.S, teamId, book.Worksheet(1));
+            catch (Exception) { return Errors.Bad("El archivo no es un Excel (.xlsx) válido."); }
+            using (book) return Import(c.Store, teamId, book.Worksheet(1));
         });
     }
 
-    private static IResult NoAthlete => E.NotFound("No tienes un nadador enlazado (ACTIVO) en ese equipo.");
+    private static IResult NoAthlete => Errors.NotFound("No tienes un nadador enlazado (ACTIVO) en ese equipo.");
 
     private static (DateTime, DateTime)? Period(string? from, string? to) =>
-        E.Day(from) is { } f && E.Day(to) is { } t ? (f, t) : null;
+        Errors.Day(from) is { } f && Errors.Day(to) is { } t ? (f, t) : null;
 
     private static string Text(IEnumerable<ApiReportMetric> metrics) =>
         string.Join(", ", metrics.Select(m => $"{m.Label} {m.Quantity:0} m").DefaultIfEmpty("-"));
@@ -101,7 +101,7 @@ internal static class ReportRoutes
 
     private static ApiDashboard Dashboard(Caller c, DateTime day)
     {
-        var s = c.S;
+        var s = c.Store;
         var sessions = OwnSessions(s, c.Id).ToList();
         var week = Monday(day);
         var month = new DateTime(day.Year, day.Month, 1);
@@ -167,7 +167,7 @@ internal static class ReportRoutes
     /// <summary>Asistencia marcada del nadador por sus enlaces "ACTIVO": una fila por sesión, la más reciente primero.</summary>
     private static List<ApiSwimmerAttendance> SwimmerAttendance(Caller c, DateTime from, DateTime to, int? teamId)
     {
-        var s = c.S;
+        var s = c.Store;
         return s.Links.Values.Where(l => l.UsuarioId == c.Id && l.Estado == "ACTIVO" && (teamId is null || l.EquipoId == teamId))
             .SelectMany(l =>
             {
@@ -183,7 +183,7 @@ internal static class ReportRoutes
 
     private static ApiSwimmerMacrocycleReport? Macrocycle(Caller c, int teamId, DateTime from, DateTime to)
     {
-        var s = c.S;
+        var s = c.Store;
         var link = s.Links.Values.FirstOrDefault(l => l.UsuarioId == c.Id && l.EquipoId == teamId && l.Estado == "ACTIVO");
         if (link is null || !s.Athletes.TryGetValue(link.DeportistaId, out var athlete)) return null;
         var relations = s.AthleteGroups.Values.Where(r => r.DeportistaId == athlete.Id).Select(r => r.Id).ToHashSet();
@@ -223,7 +223,7 @@ internal static class ReportRoutes
     private static IResult Import(BackendStore s, int teamId, IXLWorksheet sheet)
     {
         var columns = sheet.Row(1).CellsUsed().ToDictionary(x => x.GetString().Trim(), x => x.Address.ColumnNumber, StringComparer.OrdinalIgnoreCase);
-        if (!columns.ContainsKey("DNI")) return E.Bad("El archivo no tiene la columna DNI en la primera fila.");
+        if (!columns.ContainsKey("DNI")) return Errors.Bad("El archivo no tiene la columna DNI en la primera fila.");
         string Get(IXLRow row, string column) => columns.TryGetValue(column, out var n) ? row.Cell(n).GetString().Trim() : "";
         var created = new List<ApiAthlete>();
         var existing = new List<ApiAthlete>();

@@ -17,12 +17,12 @@ public class MisRegistrosTests : AppTestContext
     private async Task<(int Team, int Todos, string Coach)> SwimmerAsync(params string[] days)
     {
         var coach = await SignInAsync("coach");
-        var (team, _, todos) = await Issue8.TeamAsync(Api);
+        var (team, _, todos) = await TestData.TeamAsync(Api);
         await SignInAsync("ana", "Nadador", "coach@example.com");
         await Api.SaveMyProfileAsync(new("", "Ana", "Pérez", "111", new DateOnly(2012, 3, 1), "", 1, "", "F", "", ""));
         await LogInAsync("coach");
         Assert.True(await Api.ApproveSwimmerLinkAsync(Assert.Single(await Api.GetPendingSwimmerLinksAsync()).Id));
-        var sessions = await Issue8.SessionsAsync(Api, coach, team, days.Select(d => d.TrimStart('-')).ToArray());
+        var sessions = await TestData.SessionsAsync(Api, coach, team, days.Select(d => d.TrimStart('-')).ToArray());
         for (var i = 0; i < days.Length; i++) await Api.SaveAttendanceAsync(todos, sessions[i], !days[i].StartsWith('-'));
         var libre = (await Api.GetStylesAsync(coach)).Single(s => s.Nombre == "Libre").Id;
         var course = (await Api.GetCoursesAsync(coach)).First().Id;

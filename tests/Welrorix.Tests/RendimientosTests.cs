@@ -7,8 +7,8 @@ using Welrorix.Services;
 
 namespace Welrorix.Tests;
 
-/// <summary>Datos de partida de las pruebas de la issue 8.</summary>
-internal static class Issue8
+/// <summary>Datos de partida comunes: un equipo con un nadador y sesiones con sus series.</summary>
+internal static class TestData
 {
     /// <summary>Equipo del entrenador con un nadador (en "Todos" y en un grupo "Velocidad").</summary>
     public static async Task<(int Team, int Athlete, int Todos)> TeamAsync(WelrorixApiClient api, string dni = "111")
@@ -53,7 +53,7 @@ public class RendimientosTests : AppTestContext
     public async Task A_coach_records_a_control_with_its_laps_and_opens_it_in_the_list()
     {
         await SignInAsync("coach");
-        var (_, athlete, todos) = await Issue8.TeamAsync(Api);
+        var (_, athlete, todos) = await TestData.TeamAsync(Api);
         var page = this.Open($"/rendimientos?athleteId={athlete}");
         page.WaitForAssertion(() => Assert.Contains("Velocidad", page.Field("Grupo").TextContent));
 
@@ -89,7 +89,7 @@ public class RendimientosRulesTests : AppTestContext
     public async Task An_incomplete_or_mismatched_or_refused_control_shows_its_message_and_saves_nothing(string fault, string expected)
     {
         await SignInAsync("coach");
-        var (team, athlete, _) = await Issue8.TeamAsync(Api);
+        var (team, athlete, _) = await TestData.TeamAsync(Api);
         var page = this.Open($"/rendimientos?athleteId={athlete}");
         await page.Click("Nuevo rendimiento");
         const string form = ".performance-editor-form";
@@ -123,7 +123,7 @@ public class RendimientosRulesTests : AppTestContext
     public async Task The_list_keeps_only_the_controls_that_match_each_filter(string filter, string value, string shown)
     {
         var coach = await SignInAsync("coach");
-        var (team, _, ana) = await Issue8.TeamAsync(Api);
+        var (team, _, ana) = await TestData.TeamAsync(Api);
         var beto = (await Api.SaveAthleteAsync(new(0, 0, team, true, "Beto", "Soto", "", new DateOnly(2011, 5, 5), "222", "M")))!;
         var velocidad = (await Api.GetGroupsAsync(team)).Single(g => g.Nombre == "Velocidad");
         var betoFast = (await Api.SaveAthleteGroupAsync(beto.Id, velocidad.Id))!;

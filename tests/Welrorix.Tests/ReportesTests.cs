@@ -18,7 +18,7 @@ public class ReportesTests : AppTestContext
     private async Task SessionsAsync(params string[] days)
     {
         var coach = await SignInAsync("coach");
-        await Issue8.SessionsAsync(Api, coach, (await Issue8.TeamAsync(Api)).Team, days);
+        await TestData.SessionsAsync(Api, coach, (await TestData.TeamAsync(Api)).Team, days);
     }
 
     [Fact]
