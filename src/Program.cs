@@ -13,6 +13,8 @@ builder.Services.AddWelrorixServices(_ => new HttpClient { BaseAddress = new Uri
 
 var app = builder.Build();
 
+// Una dirección sin página muestra la página NotFound dentro del diseño, como el router de la app.
+app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
 app.UseAntiforgery();
 app.MapStaticAssets();
 
