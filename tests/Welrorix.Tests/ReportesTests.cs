@@ -50,6 +50,27 @@ public class ReportesTests : AppTestContext
         Assert.StartsWith("PK", File.ReadAllText(Path.Combine(folder, "reporte-welrorix.xlsx"), Encoding.Latin1));
     }
 
+    [Fact]
+    public async Task Each_intensity_keeps_its_legend_colour_on_every_day()
+    {
+        var coach = await SignInAsync("coach");
+        var sessions = await TestData.SessionsAsync(Api, coach, (await TestData.TeamAsync(Api)).Team, "2025-03-03", "2025-03-04");
+        var regenerativo = (await Api.GetIntensitiesAsync(coach)).Single(x => x.Nombre == "Regenerativo").Id;
+        var work = (await Api.GetWorksAsync(coach)).First().Id;
+        var type = (await Api.GetSeriesTypesAsync(coach)).First().Id;
+        await Api.ReplaceSeriesAsync(sessions[1], [new(0, 200, regenerativo, type, 0, sessions[1], "200 esp", work)]);
+        var page = this.Open("/reportes");
+        await page.Set("Tipo de reporte", "Mensual");
+        await page.Set("Fecha", "2025-03-15");
+        await page.Click("Consultar");
+
+        page.WaitForAssertion(() => Assert.Equal(["color-0 Aeróbico", "color-1 Regenerativo"],
+            page.FindAll(".report-legend span").Select(x => $"{x.QuerySelector("i")!.ClassName} {x.TextContent}")));
+        // 04/03 solo tiene Regenerativo: conserva el color de la leyenda.
+        Assert.Equal(["color-0 Aeróbico", "color-1 Regenerativo", "color-1 Regenerativo"], page.FindAll(".report-stacked-track i")
+            .Select(x => $"{x.ClassList[1]} {x.GetAttribute("title")!.Split(':')[0]}"));
+    }
+
     [Theory]
     [InlineData("Diario", 1)]
     [InlineData("Semanal", 2)]

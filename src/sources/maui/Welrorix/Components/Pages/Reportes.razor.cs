@@ -233,6 +233,7 @@ public class Reportes : ComponentBase
             builder.AddMarkupContent(126, "<div class=\"report-chart-title\"><strong>Intensidades por día</strong><small>Distribución de metros por intensidad</small></div>");
             builder.OpenElement(127, "div");
             builder.AddAttribute(128, "class", "report-bars report-stacked-bars");
+            var intensityLabels = reports.SelectMany(x => x.Intensities).Select(x => x.Label).Distinct().ToList();
             foreach (var report in reports.OrderBy(x => x.Date))
             {
                 var total = Math.Max(report.Intensities.Sum(x => x.Quantity), 1);
@@ -241,10 +242,10 @@ public class Reportes : ComponentBase
                 builder.AddAttribute(131, "title", report.Date.ToString("dd/MM"));
                 builder.OpenElement(132, "div");
                 builder.AddAttribute(133, "class", "report-stacked-track");
-                foreach (var (metric, index) in report.Intensities.Select((x, i) => (x, i)))
+                foreach (var metric in report.Intensities)
                 {
                     builder.OpenElement(134, "i");
-                    builder.AddAttribute(135, "class", "report-segment color-" + index.ToString());
+                    builder.AddAttribute(135, "class", "report-segment color-" + intensityLabels.IndexOf(metric.Label).ToString());
                     builder.AddAttribute(136, "style", "height:" + (metric.Quantity / total * 100).ToString() + "%");
                     builder.AddAttribute(137, "title", $"{metric.Label}: {metric.Quantity:0} m");
                     builder.CloseElement();
@@ -258,7 +259,7 @@ public class Reportes : ComponentBase
             builder.CloseElement();
             builder.OpenElement(140, "div");
             builder.AddAttribute(141, "class", "report-legend");
-            foreach (var (label, index) in reports.SelectMany(x => x.Intensities).Select(x => x.Label).Distinct().Select((x, i) => (x, i)))
+            foreach (var (label, index) in intensityLabels.Select((x, i) => (x, i)))
             {
                 builder.OpenElement(142, "span");
                 builder.OpenElement(143, "i");
