@@ -159,7 +159,7 @@ public class EntrenamientosTests : TrainingPageTest
     }
 
     [Fact]
-    public async Task A_new_session_needs_a_valid_course_and_is_stored_with_its_folder_date_and_time_and_no_series()
+    public async Task A_new_session_needs_a_valid_course_and_is_stored_with_its_folder_date_and_time_and_no_series_clearing_the_error()
     {
         await SeedAsync();
         RenderPage();
@@ -182,6 +182,7 @@ public class EntrenamientosTests : TrainingPageTest
         Assert.Equal((new DateTime(2026, 4, 1, 18, 15, 0), courses[1].Id, Session.FolderId), (created.Fecha, created.CursoId, created.FolderId));
         Assert.Empty((await Api.GetSessionDetailAsync(created.Id))!.Series);
         Page.WaitForAssertion(() => Assert.Equal(2, Page.FindAll("tr.session-row").Count));
+        Assert.Empty(Page.FindAll(".alert-danger"));
     }
 
     [Fact]
@@ -287,7 +288,7 @@ public class EntrenamientosTests : TrainingPageTest
         await Open();
         await Click("Series modelo");
         Selection = (0, 13);
-        await Set(Page.Find(".model-series-save input"), "Bloque");
+        Page.Find(".model-series-save input").Input("Bloque");
         await Click("Guardar selección");
         Page.WaitForAssertion(() => Assert.Contains("Serie modelo guardada", Page.Find(".alert-success").TextContent));
         Assert.Equal("2x\n\t4x100 lib", Assert.Single(await Api.GetSavedWorksAsync(Session.FolderId)).Texto);

@@ -411,7 +411,7 @@ public partial class Entrenamientos : IAsyncDisposable
             showSaveSuccessPopup = true;
             BackToSessions();
             activeConfiguration = null;
-            message = null;
+            message = error = null;
         }
         catch (Exception ex)
         {
