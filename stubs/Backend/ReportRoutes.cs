@@ -205,8 +205,10 @@ internal static class ReportRoutes
         var birth = athlete.Nacimiento.ToDateTime(TimeOnly.MinValue);
         var age = to.Year - birth.Year - (to < birth.AddYears(to.Year - birth.Year) ? 1 : 0);
         var name = string.Join(" ", new[] { athlete.Nombre, athlete.Apellido, athlete.Materno }.Where(x => !string.IsNullOrWhiteSpace(x)));
+        // Calentamiento y vuelta a la calma no cuentan en la distribución de intensidades.
+        var intensities = Metrics(s, series.Where(x => s.Name(x.TrabajoId) is not ("Calentamiento" or "Vuelta a la calma")), y => [y.IntensidadId]);
         return new ApiSwimmerMacrocycleReport(name, s.Teams[teamId].Nombre, Category(age), age, mainTest, "",
-            series.Sum(x => x.Cantidad), Metrics(s, series, y => [y.IntensidadId]), weeks, controls, []);
+            series.Sum(x => x.Cantidad), intensities, weeks, controls, []);
     }
 
     /// <summary>Categoría por edad (menores a mayores).</summary>

@@ -59,8 +59,8 @@ public class MisRegistrosTests : AppTestContext
         page.WaitForAssertion(() => Assert.Equal(["Volumen total1800 m", "Prueba principal100 m Libre", "Objetivo"],
             page.FindAll(".swimmer-macrocycle-summary > div").Select(x => x.TextContent)));
         var report = page.Find(Card).TextContent;
-        Assert.Contains($"Aeróbico{66.7:0.#} %", report);
-        Assert.Contains($"Regenerativo{33.3:0.#} %", report);
+        Assert.Contains("Aeróbico100 %", report);
+        Assert.DoesNotContain("Regenerativo", report);
         Assert.Contains($"{0.6:0.##}Aeróbico", report);
         Assert.Contains($"{day:dd/MM/yyyy}Competencia100 m Libre1:05.3Piscina 25 m", report);
 
@@ -124,5 +124,27 @@ public class MisRegistrosTests : AppTestContext
         Assert.Equal(3, report.Controls.Count);
         // Nacida el 01/03/2012: el 01/03/2025 cumple 13.
         Assert.Equal((13, "Juvenil A"), (report.Age, report.Category));
+    }
+
+    [Fact]
+    public async Task The_macrocycle_intensities_leave_out_warm_up_and_cool_down_but_its_volume_counts_them()
+    {
+        var (team, _, coach) = await SwimmerAsync("2025-02-24");
+        await LogInAsync("coach");
+        var session = Assert.Single(await Api.GetSessionsAsync(team)).Id;
+        var intensity = (await Api.GetIntensitiesAsync(coach)).ToDictionary(x => x.Nombre, x => x.Id);
+        var work = (await Api.GetWorksAsync(coach)).ToDictionary(x => x.Detalle, x => x.Id);
+        var type = (await Api.GetSeriesTypesAsync(coach)).First().Id;
+        await Api.ReplaceSeriesAsync(session, [
+            new(0, 400, intensity["Regenerativo"], type, 0, session, "400", work["Calentamiento"]),
+            new(0, 600, intensity["Aeróbico"], type, 0, session, "600", work["Principal"]),
+            new(0, 100, intensity["Velocidad"], type, 0, session, "100", work["Técnica"]),
+            new(0, 200, intensity["Regenerativo"], type, 0, session, "200", work["Vuelta a la calma"])]);
+        await LogInAsync("ana");
+
+        var report = (await Api.GetSwimmerMacrocycleReportAsync(team, new DateTime(2025, 2, 1), new DateTime(2025, 3, 1)))!;
+
+        Assert.Equal(1300, report.TotalMeters);
+        Assert.Equal([("Aeróbico", 600.0), ("Velocidad", 100.0)], report.IntensityDistribution.Select(x => (x.Label, x.Quantity)));
     }
 }
