@@ -139,4 +139,28 @@ public class RendimientosRulesTests : AppTestContext
 
         page.WaitForAssertion(() => Assert.Contains(shown, Assert.Single(page.FindAll(".performance-history tbody tr")).TextContent));
     }
+
+    [Fact]
+    public async Task Another_team_lists_its_own_controls_and_keeps_no_swimmer_of_the_previous_one()
+    {
+        var coach = await SignInAsync("coach");
+        var (team, ana, _) = await TestData.TeamAsync(Api);
+        var other = (await Api.SaveTeamAsync(new(0, "Tiburones", null, true)))!;
+        await Api.SaveAthleteAsync(new(0, 0, other.Id, true, "Ciro", "López", "", new DateOnly(2012, 1, 1), "333", "M"));
+        var ciro = (await Api.GetAthleteGroupsAsync(other.Id)).Single().Id;
+        await Api.CreateControlAsync(new(100, (await Api.GetStylesAsync(coach))[0].Id, "", 0, 65, new DateTime(2025, 3, 1), ciro));
+        var page = this.Open($"/rendimientos?athleteId={ana}");
+        await page.Click("Nuevo rendimiento");
+        const string form = ".performance-editor-form";
+        page.WaitForAssertion(() => Assert.NotEqual("0", page.Field("Deportista", form).GetAttribute("value")));
+
+        await page.Set("Equipo", "Tiburones", ".performance-filters");
+        page.WaitForAssertion(() => Assert.Contains("López Ciro", Assert.Single(page.FindAll(".performance-history tbody tr")).TextContent));
+        await page.Set("Estilo", "Libre", form);
+        await page.Set("Tiempo total", "60.5", form);
+        await page.Click("Guardar rendimiento");
+
+        page.WaitForAssertion(() => Assert.Contains("Complete deportista", page.Find("main").TextContent));
+        Assert.Empty(await Api.GetControlsByTeamAsync(team, null, null, null, null, null));
+    }
 }

@@ -535,6 +535,7 @@ public class Rendimientos : ComponentBase
     {
         if (teamId == 0) return;
         athletes.Clear(); memberships.Clear(); groups.Clear();
+        athleteGroupId = filterAthleteGroupId = filterGroupId = 0;
         athletes.AddRange(await Api.GetAthletesAsync(teamId));
         memberships.AddRange(await Api.GetAthleteGroupsAsync(teamId));
         groups.AddRange(await Api.GetGroupsAsync(teamId));
