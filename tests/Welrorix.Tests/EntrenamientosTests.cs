@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using AngleSharp.Dom;
 using Microsoft.AspNetCore.Components;
@@ -333,17 +334,20 @@ public class EntrenamientosTests : TrainingPageTest
     [Fact]
     public async Task Graphs_show_the_metres_by_category_and_attendance_marks_are_kept_after_reopening()
     {
-        await SeedAsync("4x100 lib\n8x50 esp pal");
+        await SeedAsync("7x100 lib\n6x50 esp pal");
         RenderPage();
         await Open();
         await Save();
         await Open("Ver");
+        // Con coma decimal en la cultura, la altura de la barra sigue siendo CSS válido.
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
         await Click("Ver gráficos");
-        Assert.Equal("800 m", Page.Find(".earning-reports-total").TextContent);
+        Assert.Equal("1000 m", Page.Find(".earning-reports-total").TextContent);
         await Press(Button(Page.Find(".earning-reports-tabs"), "Estilos"));
-        Assert.Equal(["400 Libre", "400 Espalda"], Graph);
+        Assert.Equal(["700 Libre", "300 Espalda"], Graph);
+        Assert.Matches(@"^height:42\.857\d*%$", Page.FindAll(".earning-reports-bar")[1].GetAttribute("style"));
         await Press(Button(Page.Find(".earning-reports-tabs"), "Equipamiento"));
-        Assert.Equal(["400 Sin equipamiento", "400 Paletas"], Graph);
+        Assert.Equal(["700 Sin equipamiento", "300 Paletas"], Graph);
 
         await Click("Asistencias");
         Page.WaitForElement(".attendance-group");

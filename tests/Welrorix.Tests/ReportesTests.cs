@@ -1,7 +1,10 @@
+using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
+using Welrorix.Services;
 
 namespace Welrorix.Tests;
 
@@ -69,6 +72,27 @@ public class ReportesTests : AppTestContext
         // 04/03 solo tiene Regenerativo: conserva el color de la leyenda.
         Assert.Equal(["color-0 Aeróbico", "color-1 Regenerativo", "color-1 Regenerativo"], page.FindAll(".report-stacked-track i")
             .Select(x => $"{x.ClassList[1]} {x.GetAttribute("title")!.Split(':')[0]}"));
+    }
+
+    [Fact]
+    public async Task Under_a_comma_decimal_culture_the_bars_keep_their_fractional_sizes()
+    {
+        var coach = await SignInAsync("coach");
+        var sessions = await TestData.SessionsAsync(Api, coach, (await TestData.TeamAsync(Api)).Team, "2025-03-03", "2025-03-04");
+        int Id(IEnumerable<ApiLookupItem> items, string name) => items.Single(x => x.Nombre == name).Id;
+        await Api.ReplaceSeriesAsync(sessions[1], [new(0, 50, Id(await Api.GetIntensitiesAsync(coach), "Regenerativo"),
+            (await Api.GetSeriesTypesAsync(coach))[0].Id, 0, sessions[1], "50 esp", (await Api.GetWorksAsync(coach))[0].Id, 0,
+            [Id(await Api.GetStylesAsync(coach), "Espalda")])]);
+        var page = this.Open("/reportes");
+        await page.Set("Tipo de reporte", "Mensual");
+        await page.Set("Fecha", "2025-03-15");
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+        await page.Click("Consultar");
+
+        // 50 de 600 m, 400 de 600 m y 250 de 400 m: el CSS lleva punto decimal.
+        page.WaitForElement(".report-dashboard-card");
+        foreach (var bars in new[] { ".report-daily-bars i", ".report-stacked-track i", ".report-horizontal-track i" })
+            Assert.Contains(page.FindAll(bars), x => Regex.IsMatch(x.GetAttribute("style")!, @"^(height|width):\d+\.\d+%;?$"));
     }
 
     [Theory]

@@ -217,7 +217,7 @@ public class Reportes : ComponentBase
                 builder.OpenElement(117, "div");
                 builder.AddAttribute(118, "class", "report-bar-track");
                 builder.OpenElement(119, "i");
-                builder.AddAttribute(120, "style", "height:" + BarHeight(point.Value, DailyDistanceMax).ToString() + "%;");
+                builder.AddAttribute(120, "style", "height:" + BarHeight(point.Value, DailyDistanceMax).ToString(CultureInfo.InvariantCulture) + "%;");
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(121, "small");
@@ -246,7 +246,7 @@ public class Reportes : ComponentBase
                 {
                     builder.OpenElement(134, "i");
                     builder.AddAttribute(135, "class", "report-segment color-" + intensityLabels.IndexOf(metric.Label).ToString());
-                    builder.AddAttribute(136, "style", "height:" + (metric.Quantity / total * 100).ToString() + "%");
+                    builder.AddAttribute(136, "style", "height:" + (metric.Quantity / total * 100).ToString(CultureInfo.InvariantCulture) + "%");
                     builder.AddAttribute(137, "title", $"{metric.Label}: {metric.Quantity:0} m");
                     builder.CloseElement();
                 }
@@ -473,7 +473,7 @@ public class Reportes : ComponentBase
             builder.OpenElement(sequence++, "div");
             builder.AddAttribute(sequence++, "class", "report-horizontal-track");
             builder.OpenElement(sequence++, "i");
-            builder.AddAttribute(sequence++, "style", $"width:{BarHeight(item.Value, max)}%;");
+            builder.AddAttribute(sequence++, "style", $"width:{BarHeight(item.Value, max).ToString(CultureInfo.InvariantCulture)}%;");
             builder.CloseElement();
             builder.CloseElement();
             builder.OpenElement(sequence++, "b");
