@@ -22,6 +22,7 @@ public class CatalogosTests : AppTestContext
         await page.Find("form").SubmitAsync();
         Assert.Equal("Submarino", page.Find(".catalog-code-custom").PreviousElementSibling!.TextContent);
         Assert.Equal("sub", page.Find(".catalog-code-custom").TextContent);
+        Assert.Empty(page.FindAll(".alert-danger"));
 
         await page.Find("[aria-label='Eliminar Submarino']").ClickAsync(new());
         await page.Find(".adminator-dialog .adminator-danger-button").ClickAsync(new());

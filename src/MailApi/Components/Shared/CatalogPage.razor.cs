@@ -277,6 +277,7 @@ public class CatalogPage : ComponentBase
         showCreateForm = false;
         newName = string.Empty;
         newCode = string.Empty;
+        error = string.Empty;
     }
 
     private async Task CreateItemAsync() {
