@@ -30,7 +30,7 @@ public partial class Entrenamientos : Microsoft.AspNetCore.Components.ComponentB
     private double configurationStep = 0.25;
     private bool showConfigurationEditor;
     private bool savingConfiguration;
-    private float Seriedistancia = 1f;
+    private float SerieDistancia = 1f;
     private double duracionSerie = 15;
     private ElementReference editor;
     private DotNetObjectReference<Entrenamientos>? editorReference;

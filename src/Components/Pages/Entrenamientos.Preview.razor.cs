@@ -148,28 +148,28 @@ public partial class Entrenamientos : IAsyncDisposable
 
         var series = Parse(activeText);
 
-        Seriedistancia = series.IsRest ? 0 : series.Cantidad * series.Distancia;
+        SerieDistancia = series.IsRest ? 0 : series.Cantidad * series.Distancia;
         duracionSerie = series.IsRest ? series.RestSeconds : SeriesDurationSeconds(series.Cantidad, series.Distancia, series.Paso);
-        Serieestilosusados = string.IsNullOrWhiteSpace(series.Estilos) ? "-" : series.Estilos;
-        Serieintensidad = series.Intensidad;
-        Serieequipamientosusados = string.IsNullOrWhiteSpace(series.Equipamiento) ? "-" : series.Equipamiento;
-        Serietipo = series.Tipo;
-        Seriepaso = series.Paso == 0 ? "-" : FormatSeriesStep(series.Cantidad, series.Distancia, series.Paso);
+        SerieEstilosUsados = string.IsNullOrWhiteSpace(series.Estilos) ? "-" : series.Estilos;
+        SerieIntensidad = series.Intensidad;
+        SerieEquipamientosUsados = string.IsNullOrWhiteSpace(series.Equipamiento) ? "-" : series.Equipamiento;
+        SerieTipo = series.Tipo;
+        SeriePaso = series.Paso == 0 ? "-" : FormatSeriesStep(series.Cantidad, series.Distancia, series.Paso);
         SerieGrupos = JoinPreviewValues(series.GrupoIds.Select(id => (groups.FirstOrDefault(x => x.Id == id)?.Nombre ?? "Todos") + (series.IsPechistas ? " - Pechistas" : string.Empty)));
         ListadoGrupos = SerieGrupos;
         SerieTrabajos = series.Trabajo;
         ListadoTrabajos = SerieTrabajos;
-        SeriecantidadTrabajo = series.IsRest ? "Descanso" : $"{series.Cantidad} x {series.Distancia}";
-        AvisoLiostadoParaRutinaOTrabajo = activeText;
+        SerieCantidadTrabajo = series.IsRest ? "Descanso" : $"{series.Cantidad} x {series.Distancia}";
+        SerieTexto = activeText;
     }
 
     private void ResetActiveSeries()
     {
-        Seriedistancia = 0;
+        SerieDistancia = 0;
         duracionSerie = 0;
-        Serieestilosusados = Serieintensidad = Serieequipamientosusados = Serietipo = Seriepaso = SerieGrupos = "-";
-        ListadoGrupos = ListadoTrabajos = SerieTrabajos = SeriecantidadTrabajo = "-";
-        AvisoLiostadoParaRutinaOTrabajo = string.Empty;
+        SerieEstilosUsados = SerieIntensidad = SerieEquipamientosUsados = SerieTipo = SeriePaso = SerieGrupos = "-";
+        ListadoGrupos = ListadoTrabajos = SerieTrabajos = SerieCantidadTrabajo = "-";
+        SerieTexto = string.Empty;
     }
 
     private List<PreviewRow> ConvertirTextoAreaASeries()
