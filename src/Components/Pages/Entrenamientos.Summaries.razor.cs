@@ -40,13 +40,13 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 
             ids = ExpandGroupIds(ids, allGroupId).ToList();
 
-            return ids.Select(groupId => (groupId, row.IsPechistas, row.TrabajoId, km: row.Cantidad * row.Distancia, seconds: SeriesDurationSeconds(row.Cantidad, row.Distancia, row.Paso)));
+            return ids.Select(groupId => (groupId, row.IsPechistas, row.TrabajoId, meters: row.Cantidad * row.Distancia, seconds: SeriesDurationSeconds(row.Cantidad, row.Distancia, row.Paso)));
         }).ToList();
 
         // Cuando una serie está dirigida a un grupo real, también debe contar para Pechistas.
         var pechistasFromGroups = entries
             .Where(x => !x.IsPechistas && pechistas.Any(p => p.GrupoId == x.groupId) && !entries.Any(y => y.IsPechistas && y.groupId == x.groupId && y.TrabajoId == x.TrabajoId))
-            .Select(x => (x.groupId, IsPechistas: true, x.TrabajoId, x.km, x.seconds))
+            .Select(x => (x.groupId, IsPechistas: true, x.TrabajoId, x.meters, x.seconds))
             .ToList();
 
         entries.AddRange(pechistasFromGroups);
@@ -54,7 +54,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
         return entries.GroupBy(x => new { x.groupId, x.IsPechistas }).Select(group =>
         {
             var g = groups.FirstOrDefault(x => x.Id == group.Key.groupId);
-            return new GroupSummary((g?.Nombre ?? "Todos") + (group.Key.IsPechistas ? " - Pechistas" : string.Empty), group.Sum(x => x.km), group.Sum(x => x.seconds), g?.Todos ?? false);
+            return new GroupSummary((g?.Nombre ?? "Todos") + (group.Key.IsPechistas ? " - Pechistas" : string.Empty), group.Sum(x => x.meters), group.Sum(x => x.seconds), g?.Todos ?? false);
         }).OrderBy(x => x.Nombre).ToList();
     }
 
@@ -76,13 +76,13 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
             .SelectMany(x => groups
                 .Where(g => string.Equals(g.Nombre, x.name, StringComparison.OrdinalIgnoreCase))
                 .Where(g => pechistas.Any(p => p.GrupoId == g.Id) || entries.Any(y => y.isPechistas && string.Equals(y.name, x.name, StringComparison.OrdinalIgnoreCase)))
-                .Where(g => !entries.Any(y => y.isPechistas && string.Equals(y.name, x.name, StringComparison.OrdinalIgnoreCase) && string.Equals(y.Item3, x.Item3, StringComparison.OrdinalIgnoreCase)))
-                .Select(g => (name: g.Nombre ?? x.name, isPechistas: true, x.Item3, x.Item4, x.Item5)))
+                .Where(g => !entries.Any(y => y.isPechistas && string.Equals(y.name, x.name, StringComparison.OrdinalIgnoreCase) && string.Equals(y.Trabajo, x.Trabajo, StringComparison.OrdinalIgnoreCase)))
+                .Select(g => (name: g.Nombre ?? x.name, isPechistas: true, x.Trabajo, x.Cantidad, x.TiempoSegundos)))
             .ToList();
 
         entries.AddRange(pechistasFromGroups);
 
-        return entries.GroupBy(x => new { x.name, x.isPechistas }).Select(group => new GroupSummary(group.First().name + (group.Key.isPechistas ? " - Pechistas" : string.Empty), group.Sum(x => x.Item4), group.Sum(x => x.Item5), !group.Key.isPechistas && string.Equals(group.Key.name, allGroupName, StringComparison.OrdinalIgnoreCase))).OrderBy(x => x.Nombre).ToList();
+        return entries.GroupBy(x => new { x.name, x.isPechistas }).Select(group => new GroupSummary(group.First().name + (group.Key.isPechistas ? " - Pechistas" : string.Empty), group.Sum(x => x.Cantidad), group.Sum(x => x.TiempoSegundos), !group.Key.isPechistas && string.Equals(group.Key.name, allGroupName, StringComparison.OrdinalIgnoreCase))).OrderBy(x => x.Nombre).ToList();
     }
 
     private IEnumerable<int> ExpandGroupIds(IEnumerable<int> ids, int allGroupId)
