@@ -289,7 +289,7 @@ public partial class Entrenamientos : IAsyncDisposable
             ? activeConfiguration.Paso
             : step;
 
-        var result = new PreviewRow(cantidad, distancia, finalStep, raw,
+        return new PreviewRow(cantidad, distancia, finalStep, raw,
             estilos.Count > 0
                 ? string.Join(", ", estilos.Select(x => x.Nombre))
                 : styleFallback?.Nombre ?? "-",
@@ -306,8 +306,6 @@ public partial class Entrenamientos : IAsyncDisposable
             hasPechistas,
             false,
             0);
-
-        return result;
     }
 
     private async Task LoadSavedWorks()

@@ -570,8 +570,7 @@ public partial class Entrenamientos : IAsyncDisposable
     {
         start = NormalizeCaret(start);
         end = Math.Clamp(end, start, writtenText.Length);
-        var updatedText = await JS.InvokeAsync<string>("trainingEditor.replaceRange", editor, start, end, replacement);
-        writtenText = updatedText;
+        writtenText = await JS.InvokeAsync<string>("trainingEditor.replaceRange", editor, start, end, replacement);
         ObservarDatosEscritos(start + replacement.Length);
         await InvokeAsync(StateHasChanged);
     }

@@ -63,7 +63,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
         string allGroupName = groups.FirstOrDefault(x => x.Todos)?.Nombre ?? "Todos";
         var entries = series.Where(item => item.TiempoExtraSegundos <= 0).SelectMany(item =>
         {
-            var names = item.Grupos.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var names = item.Grupos.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (names.Count == 0) names.Add(allGroupName);
             names = ExpandGroupNames(names, allGroupName).ToList();
             bool isPechistas = IsPechistasText(item.LoQueEscribio);
@@ -95,7 +95,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 
     private IEnumerable<string> ExpandGroupNames(IEnumerable<string> names, string allGroupName)
     {
-        var result = names.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var result = names.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (result.Any(x => string.Equals(x, allGroupName, StringComparison.OrdinalIgnoreCase)))
             foreach (var group in groups.Where(x => !x.Todos && !string.IsNullOrWhiteSpace(x.Nombre)))
                 if (!result.Any(x => string.Equals(x, group.Nombre, StringComparison.OrdinalIgnoreCase))) result.Add(group.Nombre);

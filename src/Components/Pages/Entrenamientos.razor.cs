@@ -388,7 +388,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 
     private static IEnumerable<string> DistinctValues(IEnumerable<string> values)
     {
-        return values.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x).Distinct(StringComparer.OrdinalIgnoreCase);
+        return values.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase);
     }
 
     private static string JoinSeries(IEnumerable<string> values)
@@ -402,7 +402,6 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
             .SelectMany(x => (x.Grupos.Count == 0 ? ["Todos"] : x.Grupos)
                 .Select(name => IsPechistasText(x.LoQueEscribio) ? name + " - Pechistas" : name))
             .Where(x => !string.IsNullOrWhiteSpace(x))
-            .Select(x => x)
             .GroupBy(x => x)
             .Select(g => $"{g.Key}: {series.Where(s => (s.Grupos.Count == 0 ? new[] { "Todos" } : s.Grupos).Select(name => IsPechistasText(s.LoQueEscribio) ? name + " - Pechistas" : name).Contains(g.Key, StringComparer.OrdinalIgnoreCase)).Sum(s => s.Cantidad)} m");
         return string.Join(", ", totals.DefaultIfEmpty("-"));
