@@ -11,12 +11,8 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 {
     private bool CanManageSelectedTeam => teams.FirstOrDefault(x => x.Id == teamId)?.UsuarioId == userId;
 
-    #region Guardar los trabajos en las series
-
     private List<PreviewRow> Preview => convertedSeries;
-    # endregion
 
-    #region  filtros y ordenaciones
     private IEnumerable<ApiSavedWork> FilteredModelSeries => savedWorks.Where(x =>
         string.IsNullOrWhiteSpace(modelSeriesSearch) ||
         x.Nombre.Contains(modelSeriesSearch, StringComparison.OrdinalIgnoreCase) ||
@@ -101,7 +97,6 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
                 if (!result.Any(x => string.Equals(x, group.Nombre, StringComparison.OrdinalIgnoreCase))) result.Add(group.Nombre);
         return result;
     }
-    #endregion
 
     protected override async Task OnInitializedAsync()
     {
