@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace Welrorix.Components.Pages;
 
-public partial class Entrenamientos : Microsoft.AspNetCore.Components.ComponentBase, IAsyncDisposable
+public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 {
     private bool showModelSeriesMenu;
     private int teamId;

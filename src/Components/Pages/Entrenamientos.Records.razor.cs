@@ -8,10 +8,6 @@ namespace Welrorix.Components.Pages;
 
 public partial class Entrenamientos : ComponentBase, IAsyncDisposable
 {
-    private sealed partial record PreviewRow
-    {
-    }
-
     private sealed record GroupSummary(string Nombre, int Metros, double Segundos, bool Todos);
     private sealed record EditorSelection(int Start, int End, string Text);
     private sealed record GroupSuggestion(ApiGroup Group, bool IsPechistas, string Label);

@@ -474,7 +474,7 @@ public partial class Entrenamientos : ComponentBase, IAsyncDisposable
         ("equipamiento", "Equipamiento")
     ];
 
-    private sealed partial record PreviewRow(
+    private sealed record PreviewRow(
         int Cantidad,
         int Distancia,
         double Paso,
