@@ -135,7 +135,7 @@ public class Rendimientos : ComponentBase
         foreach (var option in FilteredAthletes)
         {
             b.OpenElement(46, "option");
-            b.AddAttribute(47, "value", option.GroupId);
+            b.AddAttribute(47, "value", option.AthleteGroupId);
             b.AddContent(48, option.Name);
             b.CloseElement();
         }
@@ -247,7 +247,7 @@ public class Rendimientos : ComponentBase
             foreach (var option in FilteredAthletes)
             {
                 b.OpenElement(110, "option");
-                b.AddAttribute(111, "value", option.GroupId);
+                b.AddAttribute(111, "value", option.AthleteGroupId);
                 b.AddContent(112, option.Name);
                 b.CloseElement();
             }
@@ -593,7 +593,7 @@ public class Rendimientos : ComponentBase
 
     private string StyleName(int id) => styles.FirstOrDefault(x => x.Id == id)?.Nombre ?? "-";
     private string CourseName(int id) => courses.FirstOrDefault(x => x.Id == id)?.Nombre ?? "-";
-    private static string FormatSeconds(double value) => value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+    private static string FormatSeconds(double value) => value.ToString("0.##", CultureInfo.InvariantCulture);
 
     private void GenerateLaps()
     {
@@ -647,5 +647,5 @@ public class Rendimientos : ComponentBase
         public int TiempoCentisegundos { get; set; }
     }
 
-    private sealed record AthleteOption(int GroupId, string Name);
+    private sealed record AthleteOption(int AthleteGroupId, string Name);
 }
