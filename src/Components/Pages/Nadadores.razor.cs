@@ -499,13 +499,13 @@ public class Nadadores : ComponentBase
         try
         {
             var state = await AuthenticationStateProvider.GetAuthenticationStateAsync();
-            var email = state.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value
+            var userId = state.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value
                 ?? state.User.FindFirst("sub")?.Value;
-            if (string.IsNullOrWhiteSpace(email))
+            if (string.IsNullOrWhiteSpace(userId))
             {
                 return;
             }
-            teams.AddRange((await Api.GetTeamsAsync(email)).Where(x => x.Visible));
+            teams.AddRange((await Api.GetTeamsAsync(userId)).Where(x => x.Visible));
             var first = teams.FirstOrDefault();
             if (first is null)
             {
@@ -610,8 +610,8 @@ public class Nadadores : ComponentBase
         error = message = null;
         try
         {
-            var ok = await Api.SaveAthleteAsync(new ApiAthlete(editId, 0, teamId, true, editName.Trim(), editLastName.Trim(), editMaternal.Trim(), DateOnly.FromDateTime(editBirth), editDni.Trim(), editSex));
-            if (ok is null) throw new InvalidOperationException("No se pudo guardar el nadador.");
+            var saved = await Api.SaveAthleteAsync(new ApiAthlete(editId, 0, teamId, true, editName.Trim(), editLastName.Trim(), editMaternal.Trim(), DateOnly.FromDateTime(editBirth), editDni.Trim(), editSex));
+            if (saved is null) throw new InvalidOperationException("No se pudo guardar el nadador.");
             await LoadAthletes();
             editing = false;
             message = "Nadador guardado correctamente.";
