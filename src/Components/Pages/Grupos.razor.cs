@@ -381,7 +381,7 @@ public class Grupos : ComponentBase
 			error = "No se pudo cargar el subgrupo Pechistas. Verifique que la migración de BD esté aplicada. Detalle: " + ex.Message;
 		}
 	}
-	private async Task CreatePechista() { if (selectedGroup is null) return; var group = selectedGroup; var pechista = await Api.CreatePechistaAsync(group.Id); selectedPechista = pechista; await LoadPechista(); }
+	private async Task CreatePechista() { if (selectedGroup is null) return; selectedPechista = await Api.CreatePechistaAsync(selectedGroup.Id); await LoadPechista(); }
 	private async Task DeletePechista() { if (selectedGroup is null) return; if (await Api.DeletePechistaAsync(selectedGroup.Id)) await LoadPechista(); }
 	private async Task AddPechistaAthlete(ApiAthlete athlete) { if (selectedPechista is null) return; await Api.AddPechistaAthleteAsync(selectedPechista.Id, athlete.Id); await LoadPechista(); }
 	private async Task RemovePechistaAthlete(ApiAthlete athlete) { if (selectedPechista is null) return; await Api.RemovePechistaAthleteAsync(selectedPechista.Id, athlete.Id); await LoadPechista(); }
