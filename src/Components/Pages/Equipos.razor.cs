@@ -90,7 +90,7 @@ public class Equipos : ComponentBase
             builder.AddMarkupContent(44, "\r\n                                    ");
             builder.OpenElement(45, "button");
             builder.AddAttribute(46, "type", "button");
-            builder.AddAttribute(47, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(() => DeleteTeam(team))));
+            builder.AddAttribute(47, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteTeam(team)));
             builder.AddContent(48, "Borrar");
             builder.CloseElement();
             builder.CloseElement();
