@@ -46,8 +46,8 @@ public class MisRegistros : ComponentBase
         builder.OpenElement(5, "label");
         builder.AddMarkupContent(6, "Equipo\n            ");
         builder.OpenElement(7, "select");
-        builder.AddAttribute(8, "value", BindConverter.FormatValue(teamId, (CultureInfo?)null));
-        builder.AddAttribute(9, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => teamId = value, teamId, (CultureInfo?)null));
+        builder.AddAttribute(8, "value", BindConverter.FormatValue(teamId));
+        builder.AddAttribute(9, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => teamId = value, teamId));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(10, "option");
         builder.AddAttribute(11, "value", "0");
@@ -67,8 +67,8 @@ public class MisRegistros : ComponentBase
         builder.OpenElement(17, "label");
         builder.AddMarkupContent(18, "Tipo de resumen\n            ");
         builder.OpenElement(19, "select");
-        builder.AddAttribute(20, "value", BindConverter.FormatValue(reportType, (CultureInfo?)null));
-        builder.AddAttribute(21, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => reportType = value, reportType, (CultureInfo?)null));
+        builder.AddAttribute(20, "value", BindConverter.FormatValue(reportType));
+        builder.AddAttribute(21, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => reportType = value, reportType));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(22, "option");
         builder.AddAttribute(23, "value", "semanal");
@@ -143,8 +143,8 @@ public class MisRegistros : ComponentBase
         builder.OpenElement(66, "label");
         builder.AddMarkupContent(67, "Equipo\n            ");
         builder.OpenElement(68, "select");
-        builder.AddAttribute(69, "value", BindConverter.FormatValue(macrocycleTeamId, (CultureInfo?)null));
-        builder.AddAttribute(70, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => macrocycleTeamId = value, macrocycleTeamId, (CultureInfo?)null));
+        builder.AddAttribute(69, "value", BindConverter.FormatValue(macrocycleTeamId));
+        builder.AddAttribute(70, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => macrocycleTeamId = value, macrocycleTeamId));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(71, "option");
         builder.AddAttribute(72, "value", "0");
