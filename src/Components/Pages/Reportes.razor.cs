@@ -217,7 +217,7 @@ public class Reportes : ComponentBase
                 builder.OpenElement(117, "div");
                 builder.AddAttribute(118, "class", "report-bar-track");
                 builder.OpenElement(119, "i");
-                builder.AddAttribute(120, "style", "height:" + BarHeight(point.Value, DailyDistanceMax).ToString(CultureInfo.InvariantCulture) + "%;");
+                builder.AddAttribute(120, "style", "height:" + BarPercent(point.Value, DailyDistanceMax).ToString(CultureInfo.InvariantCulture) + "%;");
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(121, "small");
@@ -445,7 +445,7 @@ public class Reportes : ComponentBase
             .Select(x => new ChartPoint(x.Key, x.Sum(y => y.Quantity)))
             .OrderByDescending(x => x.Value);
 
-    private static double BarHeight(double value, double max) => max <= 0 ? 0 : Math.Max(4, value / max * 100);
+    private static double BarPercent(double value, double max) => max <= 0 ? 0 : Math.Max(4, value / max * 100);
 
     private RenderFragment CategoryChart(string title, IEnumerable<ChartPoint> items) => builder =>
     {
@@ -473,7 +473,7 @@ public class Reportes : ComponentBase
             builder.OpenElement(sequence++, "div");
             builder.AddAttribute(sequence++, "class", "report-horizontal-track");
             builder.OpenElement(sequence++, "i");
-            builder.AddAttribute(sequence++, "style", $"width:{BarHeight(item.Value, max).ToString(CultureInfo.InvariantCulture)}%;");
+            builder.AddAttribute(sequence++, "style", $"width:{BarPercent(item.Value, max).ToString(CultureInfo.InvariantCulture)}%;");
             builder.CloseElement();
             builder.CloseElement();
             builder.OpenElement(sequence++, "b");
