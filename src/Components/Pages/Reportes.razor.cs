@@ -436,7 +436,7 @@ public class Reportes : ComponentBase
         _ => CurrentFrom
     };
 
-    private static DateTime StartOfWeek(DateTime date) => date.AddDays(-((int)date.DayOfWeek == 0 ? 6 : (int)date.DayOfWeek - 1)).Date;
+    private static DateTime StartOfWeek(DateTime date) => date.AddDays(-(date.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)date.DayOfWeek - 1)).Date;
 
     private static string Metrics(IEnumerable<ApiReportMetric> values) => string.Join(", ", values.Select(x => $"{x.Label}: {x.Quantity:0} m"));
 
