@@ -1,21 +1,16 @@
-#pragma warning disable 1591
-
 namespace Welrorix.Components.Pages
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Threading.Tasks;
-    using global::Microsoft.AspNetCore.Components;
+    using System.Security.Claims;
+    using Microsoft.AspNetCore.Components;
 using Welrorix.Services;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
-    [Microsoft.AspNetCore.Components.RouteAttribute("/staff")]
-    public class Staff : global::Microsoft.AspNetCore.Components.ComponentBase
+    [Route("/staff")]
+    public class Staff : ComponentBase
     {
-        #pragma warning disable 1998
-        protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             __builder.AddMarkupContent(0, "<div class=\"adminator-welcome\"><div><h1 class=\"adminator-page-title\">Staff de entrenadores</h1><p class=\"adminator-welcome-text\">Comparte la planificación con entrenadores de apoyo.</p></div></div>");
             if (!string.IsNullOrWhiteSpace(error))
@@ -45,14 +40,14 @@ using Microsoft.AspNetCore.Components.Authorization;
             __builder.OpenElement(17, "input");
             __builder.AddAttribute(18, "placeholder", "entrenador@correo.com");
             __builder.AddAttribute(19, "value", search);
-            __builder.AddAttribute(20, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => search = __value, search));
+            __builder.AddAttribute(20, "oninput", EventCallback.Factory.CreateBinder(this, value => search = value, search));
             __builder.SetUpdatesAttributeName("value");
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(21, "\n        ");
             __builder.OpenElement(22, "button");
             __builder.AddAttribute(23, "class", "adminator-primary-button staff-search-button");
-            __builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SearchCoaches));
+            __builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SearchCoaches));
             __builder.AddAttribute(25, "disabled", string.IsNullOrWhiteSpace(search));
             __builder.AddContent(26, "Buscar entrenadores");
             __builder.CloseElement();
@@ -82,7 +77,7 @@ using Microsoft.AspNetCore.Components.Authorization;
                     __builder.OpenElement(41, "td");
                     __builder.OpenElement(42, "button");
                     __builder.AddAttribute(43, "class", "adminator-secondary-button");
-                    __builder.AddAttribute(44, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectCoach(coach)));
+                    __builder.AddAttribute(44, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCoach(coach)));
                     __builder.AddContent(45, "Seleccionar");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -97,8 +92,8 @@ using Microsoft.AspNetCore.Components.Authorization;
             __builder.OpenElement(48, "label");
             __builder.AddContent(49, "Equipo");
             __builder.OpenElement(50, "select");
-            __builder.AddAttribute(51, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(teamId));
-            __builder.AddAttribute(52, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => teamId = __value, teamId));
+            __builder.AddAttribute(51, "value", BindConverter.FormatValue(teamId));
+            __builder.AddAttribute(52, "onchange", EventCallback.Factory.CreateBinder(this, value => teamId = value, teamId));
             __builder.SetUpdatesAttributeName("value");
             __builder.OpenElement(53, "option");
             __builder.AddAttribute(54, "value", "0");
@@ -121,7 +116,7 @@ using Microsoft.AspNetCore.Components.Authorization;
             __builder.AddMarkupContent(63, "\n        ");
             __builder.OpenElement(64, "button");
             __builder.AddAttribute(65, "class", "adminator-primary-button");
-            __builder.AddAttribute(66, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, InviteSelected));
+            __builder.AddAttribute(66, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, InviteSelected));
             __builder.AddAttribute(67, "disabled", teamId == 0 || selectedCoach is null);
             __builder.AddContent(68, "Invitar");
             __builder.CloseElement();
@@ -158,7 +153,7 @@ using Microsoft.AspNetCore.Components.Authorization;
                     __builder.OpenElement(87, "td");
                     __builder.OpenElement(88, "button");
                     __builder.AddAttribute(89, "class", "catalog-more");
-                    __builder.AddAttribute(90, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Remove(invitation.Id)));
+                    __builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Remove(invitation.Id)));
                     __builder.AddContent(91, "Eliminar");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -199,7 +194,7 @@ using Microsoft.AspNetCore.Components.Authorization;
                     {
                         __builder.OpenElement(109, "button");
                         __builder.AddAttribute(110, "class", "adminator-primary-button");
-                        __builder.AddAttribute(111, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Accept(invitation.Id)));
+                        __builder.AddAttribute(111, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Accept(invitation.Id)));
                         __builder.AddContent(112, "Aceptar");
                         __builder.CloseElement();
                     }
@@ -217,7 +212,6 @@ using Microsoft.AspNetCore.Components.Authorization;
             __builder.CloseElement();
             __builder.CloseElement();
         }
-        #pragma warning restore 1998
 
     [Inject]
     private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = null!;
@@ -242,7 +236,7 @@ using Microsoft.AspNetCore.Components.Authorization;
         try
         {
             var state = await AuthenticationStateProvider.GetAuthenticationStateAsync();
-            userId = state.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
+            userId = state.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
             teams.AddRange((await Api.GetTeamsAsync(userId)).Where(x => x.Visible));
             sent.AddRange(await Api.GetSentStaffInvitationsAsync());
             received.AddRange(await Api.GetReceivedStaffInvitationsAsync());
@@ -326,4 +320,3 @@ using Microsoft.AspNetCore.Components.Authorization;
     }
     }
 }
-#pragma warning restore 1591
