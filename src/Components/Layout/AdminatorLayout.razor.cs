@@ -1,6 +1,9 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Welrorix.Services;
 
@@ -26,7 +29,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
     [Inject] private WelrorixApiClient ApiClient { get; set; } = null!;
     [Inject] private AppUpdateService UpdateService { get; set; } = null!;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "adminator-app " + (darkMode ? "adminator-dark" : "") + " " + (menuOpen ? "adminator-menu-open" : "") + " " + (sidebarHidden ? "adminator-sidebar-hidden" : ""));
@@ -41,7 +44,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             __builder.AddAttribute(6, "class", "adminator-menu-overlay");
             __builder.AddAttribute(7, "type", "button");
             __builder.AddAttribute(8, "aria-label", "Cerrar menú");
-            __builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseMenu));
+            __builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseMenu));
             __builder.CloseElement();
         }
         __builder.OpenElement(10, "section");
@@ -54,7 +57,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
         __builder.AddAttribute(17, "class", "adminator-icon-button adminator-menu-toggle");
         __builder.AddAttribute(18, "type", "button");
         __builder.AddAttribute(19, "aria-label", "Abrir menú");
-        __builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleMenu));
+        __builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleMenu));
         __builder.AddMarkupContent(21, "\r\n                    ☰\r\n                ");
         __builder.CloseElement();
         __builder.AddMarkupContent(22, "\r\n                ");
@@ -63,7 +66,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
         __builder.AddAttribute(25, "type", "button");
         __builder.AddAttribute(26, "aria-label", sidebarHidden ? "Mostrar barra lateral" : "Ocultar barra lateral");
         __builder.AddAttribute(27, "title", sidebarHidden ? "Mostrar barra lateral" : "Ocultar barra lateral");
-        __builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleSidebar));
+        __builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleSidebar));
         __builder.AddContent(29, sidebarHidden ? "▶" : "◀");
         __builder.CloseElement();
         __builder.CloseElement();
@@ -73,21 +76,21 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
         __builder.OpenElement(33, "button");
         __builder.AddAttribute(34, "class", "adminator-icon-button adminator-theme-button");
         __builder.AddAttribute(35, "type", "button");
-        __builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleTheme));
+        __builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleTheme));
         __builder.AddAttribute(37, "aria-label", darkMode ? "Usar modo claro" : "Usar modo oscuro");
         __builder.AddAttribute(38, "title", darkMode ? "Modo claro" : "Modo oscuro");
         __builder.AddContent(39, darkMode ? "☀" : "☾");
         __builder.CloseElement();
         __builder.AddMarkupContent(40, "\r\n                ");
         __builder.OpenComponent<AuthorizeView>(41);
-        __builder.AddAttribute(42, "Authorized", (RenderFragment<AuthenticationState>)((AuthenticationState authState) => (Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
+        __builder.AddAttribute(42, "Authorized", (RenderFragment<AuthenticationState>)((AuthenticationState authState) => (RenderTreeBuilder __builder2) =>
         {
             __builder2.OpenElement(43, "div");
             __builder2.AddAttribute(44, "class", "adminator-user-menu");
             __builder2.OpenElement(45, "button");
             __builder2.AddAttribute(46, "class", "adminator-user");
             __builder2.AddAttribute(47, "type", "button");
-            __builder2.AddAttribute(48, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleUserMenu));
+            __builder2.AddAttribute(48, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleUserMenu));
             __builder2.AddAttribute(49, "aria-expanded", userMenuOpen);
             __builder2.OpenElement(50, "span");
             __builder2.AddAttribute(51, "class", "adminator-avatar");
@@ -101,7 +104,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             __builder2.CloseElement();
             __builder2.AddMarkupContent(58, "\r\n                                    ");
             __builder2.OpenElement(59, "small");
-            __builder2.AddContent(60, authState.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value ?? "Cuenta activa");
+            __builder2.AddContent(60, authState.User.FindFirst(ClaimTypes.Email)?.Value ?? "Cuenta activa");
             __builder2.CloseElement();
             __builder2.CloseElement();
             __builder2.AddMarkupContent(61, "\r\n                                ");
@@ -113,19 +116,19 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
                 __builder2.AddAttribute(64, "class", "adminator-user-dropdown");
                 __builder2.OpenElement(65, "a");
                 __builder2.AddAttribute(66, "href", "perfil");
-                __builder2.AddAttribute(67, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseUserMenu));
+                __builder2.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseUserMenu));
                 __builder2.AddMarkupContent(68, "\r\n                                        Mi perfil\r\n                                    ");
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(69, "\r\n                                    ");
                 __builder2.OpenElement(70, "a");
                 __builder2.AddAttribute(71, "href", "cuenta");
-                __builder2.AddAttribute(72, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseUserMenu));
+                __builder2.AddAttribute(72, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseUserMenu));
                 __builder2.AddMarkupContent(73, "\r\n                                        Mi inscripción y pagos\r\n                                    ");
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(74, "\r\n                                    ");
                 __builder2.OpenElement(75, "button");
                 __builder2.AddAttribute(76, "type", "button");
-                __builder2.AddAttribute(77, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, LogoutAsync));
+                __builder2.AddAttribute(77, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LogoutAsync));
                 __builder2.AddMarkupContent(78, "\r\n                                        Cerrar sesión\r\n                                    ");
                 __builder2.CloseElement();
                 __builder2.CloseElement();
@@ -135,13 +138,13 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             __builder2.OpenElement(80, "button");
             __builder2.AddAttribute(81, "class", "adminator-mobile-logout");
             __builder2.AddAttribute(82, "type", "button");
-            __builder2.AddAttribute(83, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, LogoutAsync));
+            __builder2.AddAttribute(83, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LogoutAsync));
             __builder2.AddAttribute(84, "aria-label", "Cerrar sesión");
             __builder2.AddMarkupContent(85, "\r\n                            Salir\r\n                        ");
             __builder2.CloseElement();
         }
         ));
-        __builder.AddAttribute(86, "NotAuthorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
+        __builder.AddAttribute(86, "NotAuthorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (RenderTreeBuilder __builder2) =>
         {
             __builder2.AddMarkupContent(87, "<span class=\"adminator-auth-links adminator-header-auth\"><a class=\"adminator-login-link\" href=\"login\">\r\n                                Iniciar sesión\r\n                            </a>\r\n                            <a class=\"adminator-register-link\" href=\"register\">\r\n                                Regístrate\r\n                            </a></span>");
         }
@@ -200,7 +203,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
                 __builder.AddMarkupContent(115, "\r\n                    ");
                 __builder.OpenElement(116, "button");
                 __builder.AddAttribute(117, "class", "adminator-primary-button");
-                __builder.AddAttribute(118, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => AcceptStaffInvitation(invitation)));
+                __builder.AddAttribute(118, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AcceptStaffInvitation(invitation)));
                 __builder.AddMarkupContent(119, "Aceptar invitación");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -226,7 +229,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
                 __builder.CloseElement();
                 __builder.OpenElement(132, "button");
                 __builder.AddAttribute(133, "type", "button");
-                __builder.AddAttribute(134, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => acceptedStaffInvitations.Remove(invitation)));
+                __builder.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => acceptedStaffInvitations.Remove(invitation)));
                 __builder.AddContent(135, "Cerrar");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -266,7 +269,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             __builder.OpenElement(156, "button");
             __builder.AddAttribute(157, "type", "button");
             __builder.AddAttribute(158, "class", "adminator-secondary-button");
-            __builder.AddAttribute(159, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, DismissEmailConfirmation));
+            __builder.AddAttribute(159, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DismissEmailConfirmation));
             __builder.AddContent(160, "Cerrar");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -297,14 +300,14 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             __builder.OpenElement(175, "button");
             __builder.AddAttribute(176, "type", "button");
             __builder.AddAttribute(177, "class", "adminator-secondary-button");
-            __builder.AddAttribute(178, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CancelLogoutConfirmation));
+            __builder.AddAttribute(178, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelLogoutConfirmation));
             __builder.AddContent(179, "Cancelar");
             __builder.CloseElement();
             __builder.AddMarkupContent(180, "\r\n                ");
             __builder.OpenElement(181, "button");
             __builder.AddAttribute(182, "type", "button");
             __builder.AddAttribute(183, "class", "adminator-danger-button");
-            __builder.AddAttribute(184, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ConfirmLogoutAndReturn));
+            __builder.AddAttribute(184, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ConfirmLogoutAndReturn));
             __builder.AddMarkupContent(185, "Cerrar sesión");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -314,7 +317,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
         __builder.OpenElement(186, "button");
         __builder.AddAttribute(187, "class", "adminator-back-button");
         __builder.AddAttribute(188, "type", "button");
-        __builder.AddAttribute(189, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, GoBack));
+        __builder.AddAttribute(189, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, GoBack));
         __builder.AddAttribute(190, "aria-label", "Volver a la página anterior");
         __builder.AddAttribute(191, "title", "Volver");
         __builder.AddMarkupContent(192, "\r\n    ←\r\n");
