@@ -1,7 +1,9 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Welrorix.Services;
 
 namespace Welrorix.Components.Shared;
 
@@ -268,7 +270,7 @@ public class CatalogPage : ComponentBase
         }
     }
 
-    private static CatalogItem ToCatalogItem(Services.ApiCatalogItem item)
+    private static CatalogItem ToCatalogItem(ApiCatalogItem item)
         => new(item.Nombre ?? item.Detalle ?? string.Empty, item.Abreviatura ?? string.Empty, item.Id);
 
     private void ShowCreateForm() => showCreateForm = true;
@@ -338,13 +340,13 @@ public class CatalogPage : ComponentBase
     private async Task<string?> GetCurrentUserIdAsync()
     {
         var auth = await AuthenticationStateProvider.GetAuthenticationStateAsync();
-        return auth.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value
+        return auth.User.FindFirst(ClaimTypes.NameIdentifier)?.Value
             ?? auth.User.FindFirst("sub")?.Value
             ?? string.Empty;
     }
 
     [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = default!;
-    [Inject] private Services.WelrorixApiClient ApiClient { get; set; } = default!;
+    [Inject] private WelrorixApiClient ApiClient { get; set; } = default!;
 
     public sealed record CatalogItem(string Name, string Code, int Id = 0);
 }
