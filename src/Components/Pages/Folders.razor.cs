@@ -118,7 +118,7 @@ public class Folders : ComponentBase
                 }
                 builder.OpenElement(57, "button");
                 builder.AddAttribute(58, "class", "catalog-more");
-                builder.AddAttribute(59, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(() => DeleteAsync(folder))));
+                builder.AddAttribute(59, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAsync(folder)));
                 builder.AddMarkupContent(60, "×");
                 builder.CloseElement();
                 builder.CloseElement();

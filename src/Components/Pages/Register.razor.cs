@@ -36,7 +36,7 @@ public class Register : ComponentBase
 
         builder.OpenComponent<EditForm>(9);
         builder.AddComponentParameter(10, "Model", model);
-        builder.AddComponentParameter(11, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<Task>(SubmitAsync)));
+        builder.AddComponentParameter(11, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SubmitAsync));
         builder.AddComponentParameter(12, "ChildContent", (RenderFragment<EditContext>)(_ => BuildFormContent));
         builder.CloseComponent();
 
