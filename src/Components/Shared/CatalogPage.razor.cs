@@ -283,20 +283,20 @@ public class CatalogPage : ComponentBase
     }
 
     private async Task CreateItemAsync() {
-        var code = new string(
+        var resultCode = new string(
             newCode.Trim()
                    .Where(char.IsLetter)
                    .Take(3)
                    .ToArray()
-        ); code = code.ToLowerInvariant();
+        ); resultCode = resultCode.ToLowerInvariant();
         var name = newName.Trim();
-        if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(code) || saving) {
+        if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(resultCode) || saving) {
             return;
         }
 
-        if (defaultItems.Any(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase))
-            || userItems.Any(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase))) {
-            error = $"La abreviatura “{code}” ya está registrada.";
+        if (defaultItems.Any(x => string.Equals(x.Code, resultCode, StringComparison.OrdinalIgnoreCase))
+            || userItems.Any(x => string.Equals(x.Code, resultCode, StringComparison.OrdinalIgnoreCase))) {
+            error = $"La abreviatura “{resultCode}” ya está registrada.";
             return;
         }
 
@@ -306,7 +306,7 @@ public class CatalogPage : ComponentBase
             if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(ApiEndpoint)) {
                 return;
             }
-            var result = await ApiClient.CreateCatalogItemAsync(ApiEndpoint, name, code, userId);
+            var result = await ApiClient.CreateCatalogItemAsync(ApiEndpoint, name, resultCode, userId);
             if (result is null) {
                 return;
             }
