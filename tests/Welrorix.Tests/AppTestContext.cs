@@ -1,5 +1,6 @@
 extern alias backend;
 
+using System.Net;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -40,7 +41,37 @@ public abstract class AppTestContext : BunitContext
         // bunit deja sus propios servicios de autorización de relleno: la app registra los reales.
         Services.RemoveAll<IAuthorizationService>();
         Services.RemoveAll<IAuthorizationPolicyProvider>();
-        Services.AddWelrorixServices(_ => Backend.CreateClient());
+        Services.AddWelrorixServices(_ => Backend.CreateDefaultClient(new Interceptor(this)));
+    }
+
+    /// <summary>Si no es nula, recibe cada petición de la app con la respuesta del backend y da la que llega a la app.</summary>
+    private Func<HttpRequestMessage, HttpResponseMessage, Task<HttpResponseMessage>>? intercept;
+
+    /// <summary>Retiene la próxima respuesta cuya ruta contiene el texto hasta que la prueba complete la tarea devuelta.</summary>
+    protected TaskCompletionSource Hold(string path)
+    {
+        var release = new TaskCompletionSource();
+        intercept = async (request, response) =>
+        {
+            if (!request.RequestUri!.PathAndQuery.Contains(path)) return response;
+            intercept = null;
+            await release.Task;
+            return response;
+        };
+        return release;
+    }
+
+    /// <summary>Las peticiones cuya ruta contiene el texto fallan como un servidor caído (500).</summary>
+    protected void Fail(string path) => intercept = (request, response) => Task.FromResult(
+        request.RequestUri!.PathAndQuery.Contains(path) ? new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("Servicio no disponible.") } : response);
+
+    private sealed class Interceptor(AppTestContext context) : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            return context.intercept is { } intercept ? await intercept(request, response) : response;
+        }
     }
 
     protected WebApplicationFactory<BackendStore> Backend { get; }
