@@ -13,6 +13,7 @@ public class MisEntrenamientos : ComponentBase
     private readonly HashSet<int> blockedTeamIds = [];
     private bool loading = true;
     private int teamId;
+    private int sessionsRequest;
     private string? error;
     private ApiSessionDetail? detail;
 
@@ -50,7 +51,9 @@ public class MisEntrenamientos : ComponentBase
             builder.AddAttribute(12, "onchange", EventCallback.Factory.CreateBinder<int>(this, async value =>
             {
                 teamId = value;
-                await LoadSessions();
+                error = null;
+                try { await LoadSessions(); }
+                catch (Exception ex) { error = ex.Message; }
             }, teamId));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(13, "option");
@@ -198,12 +201,18 @@ public class MisEntrenamientos : ComponentBase
 
     private async Task LoadSessions()
     {
+        // Solo la última carga pedida llena la lista: un cambio de equipo deja sin efecto la anterior.
+        var request = ++sessionsRequest;
         sessions.Clear();
-        if (teamId > 0 && !blockedTeamIds.Contains(teamId)) sessions.AddRange(await Api.GetSwimmerSessionsAsync(teamId));
+        if (teamId > 0 && !blockedTeamIds.Contains(teamId))
+        {
+            var loaded = await Api.GetSwimmerSessionsAsync(teamId);
+            if (request == sessionsRequest) sessions.AddRange(loaded);
+        }
     }
 
     private async Task Open(int id) => detail = await Api.GetSessionDetailAsync(id);
     private void Close() => detail = null;
 
-    private static string FormatDuration(double seconds) => $"{TimeSpan.FromSeconds(Math.Max(0, seconds)):mm\\:ss}";
+    private static string FormatDuration(double seconds) => TimeSpan.FromSeconds(Math.Max(0, seconds)).ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss");
 }
