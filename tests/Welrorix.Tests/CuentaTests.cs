@@ -141,6 +141,12 @@ public class CuentaTests : AppTestContext
         SubmitLogin(app, "ana", "Clave123!");
         // El perfil ya cargó sus países: la navegación desde el login terminó.
         app.WaitForAssertion(() => Assert.Contains("Chile", app.Find("main select").TextContent));
+        // Una página más y vuelta atrás: el navegador regresa a la página del login.
+        var afterLogin = Navigation.Uri;
+        Navigation.NavigateTo("/estilos");
+        app.Find(".adminator-back-button").Click();
+        Assert.Single(JSInterop.Invocations["history.back"]);
+        Navigation.NavigateTo(afterLogin);
 
         app.Find(".adminator-back-button").Click();
         Assert.Contains("¿Deseas cerrar la sesión antes de volver?", app.WaitForElement(".adminator-dialog").TextContent);
@@ -148,7 +154,7 @@ public class CuentaTests : AppTestContext
 
         app.WaitForAssertion(() => Assert.NotNull(app.Find(".adminator-login-link")));
         Assert.Equal("http://localhost/login", Navigation.Uri);
-        Assert.Empty(JSInterop.Invocations["history.back"]);
+        Assert.Single(JSInterop.Invocations["history.back"]);
     }
 
     [Fact]

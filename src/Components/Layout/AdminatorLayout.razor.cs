@@ -19,6 +19,8 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
     private bool showLogoutConfirmation = false;
     private string currentLocation = string.Empty;
     private string previousLocation = string.Empty;
+    private readonly Stack<string> earlierLocations = new();
+    private bool goingBack = false;
     private readonly List<ApiStaffInvitation> pendingStaffInvitations = [];
     private readonly List<ApiStaffInvitation> acceptedStaffInvitations = [];
 
@@ -371,6 +373,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
             return;
         }
 
+        goingBack = true;
         await JS.InvokeVoidAsync("history.back");
     }
 
@@ -436,7 +439,17 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
 
     private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
     {
-        previousLocation = currentLocation;
+        // previousLocation es la página anterior en el historial: al volver, la que precedía a esa.
+        if (goingBack)
+        {
+            goingBack = false;
+            previousLocation = earlierLocations.TryPop(out var earlier) ? earlier : string.Empty;
+        }
+        else
+        {
+            earlierLocations.Push(previousLocation);
+            previousLocation = currentLocation;
+        }
         currentLocation = e.Location;
         menuOpen = false;
         userMenuOpen = false;
