@@ -31,7 +31,7 @@ public class EntrenamientosEditorTests : TrainingPageTest
     }
 
     [Fact]
-    public async Task A_bang_suggests_works_the_choice_opens_an_indented_row_and_Escape_closes_the_list()
+    public async Task A_bang_suggests_works_the_choice_opens_an_indented_row_and_Escape_or_Enter_closes_the_list()
     {
         await SeedAsync(string.Empty);
         RenderPage();
@@ -45,6 +45,19 @@ public class EntrenamientosEditorTests : TrainingPageTest
         Assert.Equal(4, Page.FindAll(".training-suggestions button").Count);
         await Key(page => page.CloseEditorSuggestions());
         Assert.Empty(Page.FindAll(".training-suggestions"));
+        await Type("!");
+        await Key(page => page.HandleEditorEnter(Caret));
+        Assert.Empty(Page.FindAll(".training-suggestions"));
+    }
+
+    [Fact]
+    public async Task A_blank_line_between_a_row_and_its_parent_keeps_the_parent_in_the_panel()
+    {
+        await SeedAsync("2x\n\n\t4x100 p1:30");
+        RenderPage();
+        await Open();
+        await CaretAt(Text.Length);
+        Assert.Contains(" | 800 m | ", PanelRow);
     }
 
     [Fact]

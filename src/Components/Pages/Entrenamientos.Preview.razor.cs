@@ -224,7 +224,7 @@ public partial class Entrenamientos : IAsyncDisposable
         {
             var previous = lines[index];
             var previousDepth = previous.TakeWhile(x => x == '\t').Count();
-            if (previousDepth >= depth)
+            if (previousDepth >= depth || string.IsNullOrWhiteSpace(previous))
             {
                 continue;
             }

@@ -502,8 +502,8 @@ public partial class Entrenamientos : IAsyncDisposable
         var indent = current.TakeWhile(x => x == '\t').Count();
         var currentTrimmed = current.TrimEnd();
         var completeSeries = currentTrimmed.EndsWith("x", StringComparison.OrdinalIgnoreCase);
-        await InsertEditorText(caret, caret, "\n" + new string('\t', indent + (completeSeries ? 1 : 0)));
         showWorkSuggestions = showGroupSuggestions = false;
+        await InsertEditorText(caret, caret, "\n" + new string('\t', indent + (completeSeries ? 1 : 0)));
     }
 
     [JSInvokable]
