@@ -64,6 +64,8 @@ public class MisRegistrosTests : AppTestContext
         Assert.Contains($"{0.6:0.##}Aeróbico", report);
         Assert.Contains($"{day:dd/MM/yyyy}Competencia100 m Libre1:05.3Piscina 25 m", report);
 
+        // El PDF es el del reporte mostrado aunque después se cambie el periodo.
+        await page.Set("Desde", $"{DateTime.Today.AddMonths(-7):yyyy-MM-dd}", Card);
         var pdf = Path.Combine(FileSystem.Current.CacheDirectory, "reporte-macrociclo-nadador.pdf");
         File.Delete(pdf);
         var console = Console.Out;
@@ -72,6 +74,7 @@ public class MisRegistrosTests : AppTestContext
         try { await page.Click("Descargar PDF"); }
         finally { Console.SetOut(console); }
         Assert.Contains("Reporte de macrociclo - Welrorix", File.ReadAllText(pdf, Encoding.Latin1));
+        Assert.Contains($"Periodo: {DateTime.Today.AddMonths(-6).AddDays(1):dd/MM/yyyy} al {DateTime.Today:dd/MM/yyyy}", File.ReadAllText(pdf, Encoding.Latin1));
         Assert.Contains($"Compartir \"reporte-macrociclo-nadador.pdf\": {pdf}", shared.ToString());
     }
 
@@ -91,6 +94,22 @@ public class MisRegistrosTests : AppTestContext
 
         page.WaitForAssertion(() => Assert.Contains(expected,
             string.Concat(page.FindAll(".alert-danger, .report-summary-grid:not(.swimmer-macrocycle-summary) > div").Select(x => x.TextContent))));
+    }
+
+    [Fact]
+    public async Task Querying_again_while_the_first_query_loads_counts_each_session_once()
+    {
+        await SwimmerAsync("2025-03-03", "-2025-03-05");
+        var page = OpenMine();
+        await page.Set("Fecha", "2025-03-05");
+        var slow = Hold("swimmer/attendance");
+        var first = page.Click("Consultar");
+        await page.Click("Consultar");
+        slow.SetResult();
+        await first;
+
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".adminator-card tbody tr").Count));
+        Assert.Contains("Porcentaje50 %", page.Find(".report-summary-grid").TextContent);
     }
 
     [Theory]

@@ -20,12 +20,14 @@ public class MisRegistros : ComponentBase
     private int teamId;
     private bool loading = true;
     private bool hasSearched;
+    private int reportRequest;
     private string? error;
     private DateTime macrocycleFrom = DateTime.Today.AddMonths(-6).AddDays(1);
     private DateTime macrocycleTo = DateTime.Today;
     private int macrocycleTeamId;
     private bool macrocycleLoading;
     private ApiSwimmerMacrocycleReport? macrocycleReport;
+    private (int TeamId, DateTime From, DateTime To) macrocycleQuery;
     private string ReportTitle => reportType switch
     {
         "mensual" => "mensual",
@@ -452,8 +454,11 @@ public class MisRegistros : ComponentBase
         loading = true;
         try
         {
+            // Solo la última consulta pedida llena la tabla.
+            var request = ++reportRequest;
             rows.Clear();
-            rows.AddRange(await Api.GetSwimmerAttendanceReportAsync(from, to, teamId <= 0 ? null : teamId));
+            var loaded = await Api.GetSwimmerAttendanceReportAsync(from, to, teamId <= 0 ? null : teamId);
+            if (request == reportRequest) rows.AddRange(loaded);
         }
         catch (Exception exception) { error = exception.Message; }
         finally { loading = false; }
@@ -466,6 +471,7 @@ public class MisRegistros : ComponentBase
         if (macrocycleTo < macrocycleFrom || macrocycleTo > macrocycleFrom.AddMonths(6).AddDays(-1))
         { error = "El periodo debe ser válido y no superar seis meses."; return; }
         macrocycleLoading = true;
+        macrocycleQuery = (macrocycleTeamId, macrocycleFrom.Date, macrocycleTo.Date);
         try
         {
             macrocycleReport = await Api.GetSwimmerMacrocycleReportAsync(
@@ -483,8 +489,9 @@ public class MisRegistros : ComponentBase
     {
         try
         {
+            // El PDF es el del reporte mostrado, no el de los filtros cambiados después.
             var bytes = await Api.DownloadSwimmerMacrocyclePdfAsync(
-                macrocycleTeamId, macrocycleFrom.Date, macrocycleTo.Date);
+                macrocycleQuery.TeamId, macrocycleQuery.From, macrocycleQuery.To);
             const string file = "reporte-macrociclo-nadador.pdf";
             var path = Path.Combine(FileSystem.Current.CacheDirectory, file);
             await File.WriteAllBytesAsync(path, bytes);
