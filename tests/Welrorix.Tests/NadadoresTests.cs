@@ -30,12 +30,29 @@ public class NadadoresTests : AppTestContext
         await page.FindAll(".athlete-editor input")[2].Set("Paz");
         await page.Click("Guardar");
         Assert.Equal("Rojas Paz, Luis", page.Find("tbody td").TextContent);
+        await page.Click("+ Nuevo nadador");
+        await page.Click("Guardar");
 
         await page.Click("Retirar");
         Assert.Contains("Luis Rojas Paz", page.Find(".adminator-dialog").TextContent);
         await page.Find(".adminator-dialog .adminator-danger-button").ClickAsync(new());
         Assert.Empty(page.FindAll("tbody tr"));
         Assert.Equal("Nadador retirado del equipo.", page.Find(".alert-success").TextContent);
+        Assert.Empty(page.FindAll(".alert-danger"));
+    }
+
+    [Fact]
+    public async Task A_team_deleted_meanwhile_shows_why_when_chosen()
+    {
+        await SignInAsync("ana");
+        await Api.SaveTeamAsync(new(0, "Delfines", null, true));
+        var other = (await Api.SaveTeamAsync(new(0, "Otros", null, true)))!;
+        var page = Render<Nadadores>();
+        page.WaitForElement("tbody");
+        await Api.DeleteTeamAsync(other.Id);
+
+        await page.Find("select").Set(other.Id.ToString());
+        Assert.Equal("No existe el equipo.", page.Find(".alert-danger").TextContent);
     }
 
     [Fact]
@@ -74,6 +91,7 @@ public class NadadoresTests : AppTestContext
         var team = (await Api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
         var luis = (await Api.SaveAthleteAsync(new(0, 0, team.Id, true, "Luis", "Rojas", "", new DateOnly(2012, 1, 1), "111", "M")))!;
         await Api.DeleteAthleteAsync(luis.Id);
+        await Api.SaveAthleteAsync(new(0, 0, team.Id, true, "Ana", "Paz", "", new DateOnly(2012, 1, 1), "333", "F"));
         var page = Render<Nadadores>();
         page.WaitForElement("tbody");
 
@@ -89,10 +107,10 @@ public class NadadoresTests : AppTestContext
         await page.Click("Subir Excel");
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(filled.ToArray(), "nadadores.xlsx"));
         page.WaitForAssertion(() => Assert.Equal("Nadadores importados correctamente.", page.Find(".alert-success").TextContent));
-        Assert.Equal("Soto , Eva", Assert.Single(page.FindAll("tbody tr")).QuerySelector("td")!.TextContent);
-        Assert.Equal("04/03/2011", page.FindAll("tbody td")[2].TextContent);
+        Assert.Equal(["Paz , Ana", "Rojas , Luis", "Soto , Eva"], page.FindAll("tbody tr td:first-child").Select(x => x.TextContent));
+        Assert.Equal("04/03/2011", page.FindAll("tbody tr")[2].QuerySelectorAll("td")[2].TextContent);
         Assert.Contains("Luis Rojas — DNI: 111", page.Find(".athlete-import-existing li").TextContent);
-        Assert.Equal(["Rojas", "Soto"], (await Api.GetAthletesAsync(team.Id)).Select(x => x.Apellido));
+        Assert.Equal(["Paz", "Rojas", "Soto"], (await Api.GetAthletesAsync(team.Id)).Select(x => x.Apellido));
     }
 
     [Fact]

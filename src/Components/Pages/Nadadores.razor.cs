@@ -98,7 +98,8 @@ public class Nadadores : ComponentBase
         builder.AddAttribute(8, "onchange", EventCallback.Factory.CreateBinder(this, async (int value) =>
         {
             teamId = value;
-            await ChangeTeam();
+            try { await ChangeTeam(); }
+            catch (Exception ex) { error = ex.Message; }
         }, teamId));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(9, "option");
@@ -123,7 +124,8 @@ public class Nadadores : ComponentBase
         builder.AddAttribute(20, "onchange", EventCallback.Factory.CreateBinder(this, async (int value) =>
         {
             groupId = value;
-            await LoadAthletes();
+            try { await LoadAthletes(); }
+            catch (Exception ex) { error = ex.Message; }
         }, groupId));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(21, "option");
@@ -555,6 +557,7 @@ public class Nadadores : ComponentBase
         var link = swimmerLinks.FirstOrDefault(x => x.DeportistaId == athlete.Id && x.Estado == "ACTIVO");
         if (link is null) return;
 
+        error = message = null;
         try
         {
             var removed = await Api.RemoveSwimmerLinkAsync(link.Id);
@@ -634,6 +637,7 @@ public class Nadadores : ComponentBase
         var athlete = athletePendingDeletion;
         athletePendingDeletion = null;
         if (athlete is null) return;
+        error = message = null;
         try
         {
             var ok = await Api.DeleteAthleteAsync(athlete.Id);
@@ -670,10 +674,9 @@ public class Nadadores : ComponentBase
         error = message = null;
         try
         {
-            athletes.Clear();
             existingAthletes.Clear();
             var result = await Api.ImportAthletesAsync(teamId, file);
-            athletes.AddRange(result.Nadadores);
+            await LoadAthletes();
             existingAthletes.AddRange(result.YaEstabanEnEquipo);
             importing = false;
             message = "Nadadores importados correctamente.";
