@@ -44,8 +44,12 @@ public class StaffTests : AppTestContext
         nav.NavigateTo("/staff");
         page = Render<Routes>();
         page.WaitForAssertion(() => Assert.Contains("Roberto Díaz (bob@example.com) ya forma parte del staff de Delfines.", page.Find(".staff-accepted-banner").TextContent));
+        Fail("staff/coaches");
+        await page.Click("Buscar entrenadores");
+        Assert.Equal("Servicio no disponible.", page.Find(".alert-danger:not(.membership-expired-alert)").TextContent);
         await page.Click("Eliminar");
         Assert.Equal("El entrenador fue retirado del staff.", page.Find(".alert-success:not(.membership-expired-alert)").TextContent);
+        Assert.Empty(page.FindAll(".alert-danger:not(.membership-expired-alert)"));
         Assert.Empty(await Api.GetSentStaffInvitationsAsync());
     }
 

@@ -291,6 +291,7 @@ using Microsoft.AspNetCore.Components.Web;
 
     private async Task Remove(int id)
     {
+        error = message = null;
         try
         {
             if (!await Api.RemoveStaffInvitationAsync(id)) throw new InvalidOperationException("No se pudo quitar al entrenador.");
