@@ -48,6 +48,28 @@ public class GruposTests : AppTestContext
     }
 
     [Fact]
+    public async Task A_swimmer_added_to_a_group_is_not_added_again_to_the_next_group()
+    {
+        await SignInAsync("ana");
+        var team = (await Api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
+        var luis = (await Api.SaveAthleteAsync(new(0, 0, team.Id, true, "Luis", "Rojas", "", new DateOnly(2012, 1, 1), "111", "M")))!;
+        await Api.SaveGroupAsync(new(0, "Fondo", team.Id, true, false));
+        await Api.SaveGroupAsync(new(0, "Velocidad", team.Id, true, false));
+        var page = Render<Grupos>();
+        page.WaitForElement("option[value='" + team.Id + "']");
+        await page.Find("select").Set(team.Id.ToString());
+
+        await page.Click("Ver deportistas", 1);
+        await page.Find(".group-layout select").Set(luis.Id.ToString());
+        await page.Click("Agregar al grupo");
+        await page.Click("Ver deportistas", 2);
+        await page.Click("Agregar al grupo");
+
+        Assert.Empty(page.FindAll(".group-athlete-row"));
+        Assert.Equal(2, (await Api.GetAthleteGroupsAsync(team.Id)).Count);
+    }
+
+    [Fact]
     public async Task Only_the_owner_writes_a_team_whose_Todos_group_stays_and_relations_are_once_per_pair()
     {
         await SignInAsync("ana");

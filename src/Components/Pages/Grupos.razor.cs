@@ -385,7 +385,7 @@ public class Grupos : ComponentBase
 	private async Task DeletePechista() { if (selectedGroup is null) return; if (await Api.DeletePechistaAsync(selectedGroup.Id)) await LoadPechista(); }
 	private async Task AddPechistaAthlete(ApiAthlete athlete) { if (selectedPechista is null) return; await Api.AddPechistaAthleteAsync(selectedPechista.Id, athlete.Id); await LoadPechista(); }
 	private async Task RemovePechistaAthlete(ApiAthlete athlete) { if (selectedPechista is null) return; await Api.RemovePechistaAthleteAsync(selectedPechista.Id, athlete.Id); await LoadPechista(); }
-	private async Task AddToGroup() { if (selectedGroup is null || selectedAthleteId == 0) return; await Api.SaveAthleteGroupAsync(selectedAthleteId, selectedGroup.Id); await LoadData(); }
+	private async Task AddToGroup() { if (selectedGroup is null || selectedAthleteId == 0) return; await Api.SaveAthleteGroupAsync(selectedAthleteId, selectedGroup.Id); selectedAthleteId = 0; await LoadData(); }
 	private async Task RemoveFromGroup(ApiAthlete a) { var relation = groupMemberships.FirstOrDefault(x => x.GrupoId == selectedGroup?.Id && x.DeportistaId == a.Id); if (relation is not null) await Api.DeleteAthleteGroupAsync(relation.Id); await LoadData(); }
 	private void Cancel() => editing = false;
 }
