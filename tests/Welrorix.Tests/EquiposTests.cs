@@ -56,5 +56,28 @@ public class EquiposTests : AppTestContext
 
         Assert.Equal("No se pudo guardar el equipo.", page.Find(".alert-danger").TextContent);
         Assert.NotNull(page.Find(".athlete-editor"));
+
+        await page.Click("+ Nuevo equipo");
+        await page.Find(".athlete-editor input").Set("Orcas");
+        await page.Click("Guardar");
+        Assert.Equal("Equipo guardado correctamente.", page.Find(".alert-success").TextContent);
+        Assert.Empty(page.FindAll(".alert-danger"));
+    }
+
+    [Fact]
+    public async Task A_saved_team_keeps_the_list_when_the_list_fails_to_reload()
+    {
+        await SignInAsync("ana");
+        await Api.SaveTeamAsync(new(0, "Delfines", null, true));
+        var page = Render<Equipos>();
+        page.WaitForElement("tbody td");
+        Fail("teams/All");
+
+        await page.Click("+ Nuevo equipo");
+        await page.Find(".athlete-editor input").Set("Tiburones");
+        await page.Click("Guardar");
+
+        Assert.Equal("Servicio no disponible.", page.Find(".alert-danger").TextContent);
+        Assert.Equal(["Delfines"], page.FindAll("tbody tr td:first-child").Select(x => x.TextContent));
     }
 }

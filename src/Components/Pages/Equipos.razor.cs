@@ -174,12 +174,14 @@ public class Equipos : ComponentBase
     private async Task SaveTeam()
     {
         if (string.IsNullOrWhiteSpace(editName)) return;
+        error = message = null;
         try
         {
             var saved = await Api.SaveTeamAsync(new ApiTeam(editId, editName, profileId, true));
             if (saved is null) throw new InvalidOperationException("No se pudo guardar el equipo.");
+            var reloaded = await Api.GetTeamsAsync(profileId);
             teams.Clear();
-            teams.AddRange(await Api.GetTeamsAsync(profileId));
+            teams.AddRange(reloaded);
             if (!teams.Any(x => x.Id == saved.Id)) teams.Add(saved);
             editing = false;
             message = "Equipo guardado correctamente.";
@@ -192,6 +194,7 @@ public class Equipos : ComponentBase
 
     private async Task DeleteTeam(ApiTeam t)
     {
+        error = message = null;
         if (await Api.DeleteTeamAsync(t.Id))
         {
             teams.Remove(t);
