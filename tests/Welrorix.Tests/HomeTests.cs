@@ -23,5 +23,9 @@ public class HomeTests : AppTestContext
         Assert.Equal(["600 m", "600 m", "0 m"], days.Take(3).Select(x => x.QuerySelector(".dashboard-day-total")!.TextContent));
         Assert.Equal(["Calentamiento", "Principal"], days[0].QuerySelectorAll(".dashboard-work-segment").Select(x => x.GetAttribute("title")).Order());
         Assert.Equal(["17/11/2026 07:30", "16/11/2026 18:00"], page.FindAll(".adminator-table tbody tr td:nth-child(3)").Select(x => x.TextContent));
+
+        Fail("reports/dashboard");
+        page.Find(".dashboard-week-picker input").Change("2026-11-25");
+        page.WaitForAssertion(() => Assert.Equal("No se pudieron cargar los datos de la semana seleccionada.", page.Find(".alert-danger").TextContent));
     }
 }

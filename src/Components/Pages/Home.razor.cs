@@ -294,6 +294,10 @@ public class Home : ComponentBase
         try
         {
             dashboard = await Api.GetDashboardAsync(weekPickerDate);
+            if (dashboard is null)
+            {
+                error = "No se pudieron cargar los datos de la semana seleccionada.";
+            }
         }
         catch (Exception ex)
         {
