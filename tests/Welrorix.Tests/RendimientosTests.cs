@@ -141,6 +141,20 @@ public class RendimientosRulesTests : AppTestContext
     }
 
     [Fact]
+    public async Task A_team_deleted_meanwhile_shows_why_when_chosen()
+    {
+        await SignInAsync("coach");
+        await TestData.TeamAsync(Api);
+        var other = (await Api.SaveTeamAsync(new(0, "Tiburones", null, true)))!;
+        var page = this.Open("/rendimientos");
+        await page.Click("Nuevo rendimiento");
+        await Api.DeleteTeamAsync(other.Id);
+
+        await page.Set("Equipo", "Tiburones", ".performance-filters");
+        page.WaitForAssertion(() => Assert.Equal("No existe el equipo.", page.Find(".alert-danger:not(.membership-expired-alert)").TextContent));
+    }
+
+    [Fact]
     public async Task Another_team_lists_its_own_controls_and_keeps_no_swimmer_of_the_previous_one()
     {
         var coach = await SignInAsync("coach");

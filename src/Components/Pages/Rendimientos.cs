@@ -86,7 +86,7 @@ public class Rendimientos : ComponentBase
         b.AddContent(17, "Equipo");
         b.OpenElement(18, "select");
         b.AddAttribute(19, "value", BindConverter.FormatValue(teamId));
-        b.AddAttribute(20, "onchange", EventCallback.Factory.CreateBinder(this, async (int v) => { teamId = v; await LoadTeam(); }, teamId));
+        b.AddAttribute(20, "onchange", EventCallback.Factory.CreateBinder(this, async (int v) => { teamId = v; try { await LoadTeam(); } catch (Exception ex) { error = ex.Message; } }, teamId));
         b.SetUpdatesAttributeName("value");
         b.OpenElement(21, "option");
         b.AddAttribute(22, "value", "0");
@@ -106,7 +106,7 @@ public class Rendimientos : ComponentBase
         b.AddContent(28, "Grupo");
         b.OpenElement(29, "select");
         b.AddAttribute(30, "value", BindConverter.FormatValue(filterGroupId));
-        b.AddAttribute(31, "onchange", EventCallback.Factory.CreateBinder(this, async (int v) => { filterGroupId = v; await LoadControls(); }, filterGroupId));
+        b.AddAttribute(31, "onchange", EventCallback.Factory.CreateBinder(this, async (int v) => { filterGroupId = v; try { await LoadControls(); } catch (Exception ex) { error = ex.Message; } }, filterGroupId));
         b.SetUpdatesAttributeName("value");
         b.OpenElement(32, "option");
         b.AddAttribute(33, "value", "0");
@@ -207,7 +207,7 @@ public class Rendimientos : ComponentBase
         b.AddAttribute(84, "class", "catalog-form-actions");
         b.OpenElement(85, "button");
         b.AddAttribute(86, "class", "adminator-primary-button");
-        b.AddAttribute(87, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadControls));
+        b.AddAttribute(87, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () => { try { await LoadControls(); } catch (Exception ex) { error = ex.Message; } }));
         b.AddContent(88, "Filtrar");
         b.CloseElement();
         b.CloseElement();
