@@ -114,6 +114,8 @@ public class ReportesTests : AppTestContext
 
         await page.Click("Consultar");
         page.WaitForAssertion(() => Assert.Equal(sessions, page.FindAll(".report-details tbody tr").Count));
+        // Otro tipo elegido después de consultar no cambia el periodo exportado.
+        await page.Set("Tipo de reporte", type == "Mensual" ? "Diario" : "Mensual");
         await page.Click("PDF");
         page.WaitForElement(".alert-success");
         Assert.Contains($"Sesiones: {sessions} ", File.ReadAllText(Path.Combine(folder, "reporte-welrorix.pdf"), Encoding.Latin1));

@@ -20,6 +20,8 @@ public class Reportes : ComponentBase
     private DateTime rangeTo = DateTime.Today;
     private bool loading;
     private bool hasSearched;
+    private (DateTime From, DateTime To) consultedPeriod;
+    private int reportRequest;
     private string? error;
     private string? exportMessage;
     private bool exporting;
@@ -360,9 +362,13 @@ public class Reportes : ComponentBase
         }
 
         loading = true;
+        consultedPeriod = (from, to);
+        // Solo la última consulta pedida llena el reporte.
+        var request = ++reportRequest;
         try
         {
-            reports.AddRange(await Api.GetReportsAsync(profileId, from, to));
+            var loaded = await Api.GetReportsAsync(profileId, from, to);
+            if (request == reportRequest) reports.AddRange(loaded);
         }
         catch (Exception exception)
         {
@@ -398,8 +404,8 @@ public class Reportes : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
-            var from = CurrentFrom;
-            var to = CurrentTo;
+            // Se exporta el periodo consultado, no el de los filtros cambiados después.
+            var (from, to) = consultedPeriod;
             var bytes = await Api.DownloadReportAsync(format, profileId, from, to);
             var contentType = format == "pdf"
                 ? "application/pdf"
