@@ -70,6 +70,19 @@ public class GruposTests : AppTestContext
     }
 
     [Fact]
+    public async Task A_team_deleted_meanwhile_shows_why_when_chosen()
+    {
+        await SignInAsync("ana");
+        var team = (await Api.SaveTeamAsync(new(0, "Delfines", null, true)))!;
+        var page = Render<Grupos>();
+        page.WaitForElement("option[value='" + team.Id + "']");
+        await Api.DeleteTeamAsync(team.Id);
+
+        await page.Find("select").Set(team.Id.ToString());
+        Assert.Equal("No existe el equipo.", page.Find(".alert-danger").TextContent);
+    }
+
+    [Fact]
     public async Task Only_the_owner_writes_a_team_whose_Todos_group_stays_and_relations_are_once_per_pair()
     {
         await SignInAsync("ana");

@@ -345,7 +345,7 @@ public class Grupos : ComponentBase
 		else { selectedGroup = null; groupAthletes.Clear(); pechistaAthletes.Clear(); selectedPechista = null; }
 	}
 
-	private async Task ApplySelectedTeam() { teamId = int.TryParse(selectedTeamValue, out var selected) ? selected : 0; editing = false; error = null; await LoadData(); }
+	private async Task ApplySelectedTeam() { teamId = int.TryParse(selectedTeamValue, out var selected) ? selected : 0; editing = false; error = null; try { await LoadData(); } catch (Exception exception) { error = exception.Message; } }
 	private void NewGroup() { if (teamId == 0) { error = "Seleccione un equipo antes de crear un grupo."; editing = false; return; } error = null; editId = 0; editName = ""; editing = true; }
 	private void EditGroup(ApiGroup g) { editId = g.Id; editName = g.Nombre ?? ""; editing = true; }
 	private async Task SaveGroup()
