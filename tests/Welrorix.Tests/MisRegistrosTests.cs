@@ -112,6 +112,17 @@ public class MisRegistrosTests : AppTestContext
         Assert.Contains("Porcentaje50 %", page.Find(".report-summary-grid").TextContent);
     }
 
+    [Fact]
+    public async Task A_macrocycle_that_could_not_be_loaded_says_so()
+    {
+        await SwimmerAsync($"{DateTime.Today.AddDays(-3):yyyy-MM-dd}");
+        var page = OpenMine();
+        Fail("swimmer/macrocycle");
+        await page.Click("Consultar avance");
+
+        page.WaitForAssertion(() => Assert.Equal("No se pudo cargar el reporte del macrociclo.", page.Find(".alert-danger").TextContent));
+    }
+
     [Theory]
     [InlineData("Desde", "El periodo debe ser válido y no superar seis meses.")]
     [InlineData("Equipo", "Seleccione un equipo para consultar el reporte.")]

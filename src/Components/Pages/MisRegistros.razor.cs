@@ -476,6 +476,7 @@ public class MisRegistros : ComponentBase
         {
             macrocycleReport = await Api.GetSwimmerMacrocycleReportAsync(
                 macrocycleTeamId, macrocycleFrom.Date, macrocycleTo.Date);
+            if (macrocycleReport is null) error = "No se pudo cargar el reporte del macrociclo.";
         }
         catch (Exception exception)
         {
