@@ -144,9 +144,11 @@ public class CuentaTests : AppTestContext
         // Una página más y vuelta atrás: el navegador regresa a la página del login.
         var afterLogin = Navigation.Uri;
         Navigation.NavigateTo("/estilos");
+        app.WaitForAssertion(() => Assert.Contains("Estilos", app.Find("main h1").TextContent));
         app.Find(".adminator-back-button").Click();
-        Assert.Single(JSInterop.Invocations["history.back"]);
+        app.WaitForAssertion(() => Assert.Single(JSInterop.Invocations["history.back"]));
         Navigation.NavigateTo(afterLogin);
+        app.WaitForAssertion(() => Assert.Contains("Chile", app.Find("main select").TextContent));
 
         app.Find(".adminator-back-button").Click();
         Assert.Contains("¿Deseas cerrar la sesión antes de volver?", app.WaitForElement(".adminator-dialog").TextContent);
