@@ -148,6 +148,7 @@ public class RendimientosRulesTests : AppTestContext
         var other = (await Api.SaveTeamAsync(new(0, "Tiburones", null, true)))!;
         var page = this.Open("/rendimientos");
         await page.Click("Nuevo rendimiento");
+        page.WaitForAssertion(() => Assert.Contains("Tiburones", page.Field("Equipo", ".performance-filters").TextContent));
         await Api.DeleteTeamAsync(other.Id);
 
         await page.Set("Equipo", "Tiburones", ".performance-filters");

@@ -18,7 +18,9 @@ public class StaffTests : AppTestContext
         nav.NavigateTo("/staff");
         var page = Render<Routes>();
 
-        page.WaitForElement(".staff-search-row input").Input("rober");
+        page.WaitForElement(".staff-search-row input");
+        // Buscar y escribir en el mismo turno del renderizador: la página puede volver a dibujarse entre medias.
+        await page.InvokeAsync(() => page.Find(".staff-search-row input").InputAsync(new ChangeEventArgs { Value = "rober" }));
         await page.Click("Buscar entrenadores");
         Assert.Equal(["Roberto Díaz", "bob", "bob@example.com"], page.FindAll(".staff-table td").Take(3).Select(x => x.TextContent));
         await page.Click("Seleccionar");
