@@ -18,8 +18,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
     private bool emailConfirmed = false;
     private bool showLogoutConfirmation = false;
     private string currentLocation = string.Empty;
-    private string previousLocation = string.Empty;
-    private readonly Stack<string> earlierLocations = new();
+    private readonly Stack<string> previousLocations = new();
     private bool goingBack = false;
     private readonly List<ApiStaffInvitation> pendingStaffInvitations = [];
     private readonly List<ApiStaffInvitation> acceptedStaffInvitations = [];
@@ -367,7 +366,7 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
 
     private async Task GoBack()
     {
-        if (IsLoginLocation(previousLocation))
+        if (previousLocations.TryPeek(out var previousLocation) && IsLoginLocation(previousLocation))
         {
             showLogoutConfirmation = true;
             return;
@@ -439,16 +438,15 @@ public class AdminatorLayout : LayoutComponentBase, IDisposable
 
     private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
     {
-        // previousLocation es la página anterior en el historial: al volver, la que precedía a esa.
+        // previousLocations es el historial antes de la página actual: al volver con la flecha, su última pasa a ser la actual.
         if (goingBack)
         {
             goingBack = false;
-            previousLocation = earlierLocations.TryPop(out var earlier) ? earlier : string.Empty;
+            previousLocations.TryPop(out _);
         }
         else
         {
-            earlierLocations.Push(previousLocation);
-            previousLocation = currentLocation;
+            previousLocations.Push(currentLocation);
         }
         currentLocation = e.Location;
         menuOpen = false;
