@@ -426,22 +426,6 @@ public class Reportes : ComponentBase
         }
     }
 
-    private DateTime CurrentFrom => reportType switch
-    {
-        "rango" => rangeFrom.Date,
-        "mensual" => new DateTime(selectedDate.Year, selectedDate.Month, 1),
-        "semanal" => StartOfWeek(selectedDate.Date),
-        _ => selectedDate.Date
-    };
-
-    private DateTime CurrentTo => reportType switch
-    {
-        "rango" => rangeTo.Date,
-        "mensual" => CurrentFrom.AddMonths(1).AddDays(-1),
-        "semanal" => CurrentFrom.AddDays(6),
-        _ => CurrentFrom
-    };
-
     private static DateTime StartOfWeek(DateTime date) => date.AddDays(-(date.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)date.DayOfWeek - 1)).Date;
 
     private static string Metrics(IEnumerable<ApiReportMetric> values) => string.Join(", ", values.Select(x => $"{x.Label}: {x.Quantity:0} m"));
